@@ -1,0 +1,835 @@
+using System;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Media.Animation;
+using System.Net.Http;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text.Json;
+using System.Threading;
+using System.IO;
+using System.Net.Http.Json;
+using System.Diagnostics;
+using System.IO.Compression;
+using System.Security.Cryptography;
+using Microsoft.Web.WebView2.Core;
+using Project_Launcher.Utils;
+
+namespace Project_Launcher
+{
+    public partial class MainWindow : Window
+    {
+        /// <summary>
+        /// The pre-maximize bounds are saved so restore can return there. The clip is re-applied at
+        /// Loaded priority, after layout has taken the new size.
+        /// </summary>
+        private void maximize_Click(object sender, RoutedEventArgs e)
+        {
+            if (IsMaximized)
+            {
+                if (hasRestoreWindowBounds)
+                {
+                    Left = restoreWindowBounds.Left;
+                    Top = restoreWindowBounds.Top;
+                    Width = restoreWindowBounds.Width;
+                    Height = restoreWindowBounds.Height;
+                }
+
+                IsMaximized = false;
+                Dispatcher.BeginInvoke(new Action(ApplyRoundedWindowClip), System.Windows.Threading.DispatcherPriority.Loaded);
+            }
+            else
+            {
+                restoreWindowBounds = new System.Windows.Rect(Left, Top, Width, Height);
+                hasRestoreWindowBounds = true;
+
+                // The window fills the work area instead of using WindowState.Maximized, which
+                // keeps the taskbar visible.
+                var workArea = SystemParameters.WorkArea;
+                Left = workArea.Left;
+                Top = workArea.Top;
+                Width = workArea.Width;
+                Height = workArea.Height;
+
+                IsMaximized = true;
+                Dispatcher.BeginInvoke(new Action(ApplyRoundedWindowClip), System.Windows.Threading.DispatcherPriority.Loaded);
+            }
+        }
+
+        /// <summary>
+        /// While installing with no game running, the window is hidden rather than closed so the
+        /// background download keeps going. Only the last branch shuts the application down.
+        /// </summary>
+        private void exit_Click(object sender, RoutedEventArgs e)
+        {
+            // ЛОГИКА: Если мы обновляемся/качаем, а игра НЕ запущена -> Скрыть окно, но НЕ закрывать
+            if (IsDownloading && !isGameStarted)
+            {
+                App.nIcon.ShowBalloonTip(3000, "Информация", "Установка игры продолжается (окно скрыто)...", System.Windows.Forms.ToolTipIcon.Info);
+                Hide(); // Прячем окно, фоновый поток будет продолжать работать
+            }
+            else if (isGameStarted)
+            {
+                MinimizeToTaskbar();
+            }
+            else
+            {
+                Hide();
+                Application.Current.Shutdown();
+            }
+        }
+
+        private void Window_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
+        {
+            if (Mouse.LeftButton == MouseButtonState.Pressed)
+            {
+                DragMove();
+            }
+        }
+
+        private void newsMore_Click(object sender, RoutedEventArgs e)
+        {
+            for (int i = 0; i < newsList.Count; i++)
+            {
+                // The clicked item is matched by reference against the list. If nothing matches,
+                // SelectedNews keeps its old value.
+                if ((sender as Button).DataContext as News == newsList[i])
+                    SelectedNews = i;
+            }
+        }
+
+        private void newsBack_Click(object sender, RoutedEventArgs e)
+        {
+            SelectedNews = -1;
+        }
+
+        private void onNavigationClicked(int clickedID)
+    {
+        CurrentPage = clickedID;
+    }
+
+        /// <summary>
+        /// The file-activity flag is set before any check, so it stays set even when the launch
+        /// fails.
+        /// </summary>
+        private void LaunchGame()
+        {
+            System.Diagnostics.Process gameProcess;
+            _hasFileActivity = true;
+            try
+            {
+                int serverId = getSelectedServer();
+                if (serverId < 0 || serverId >= serversList.Count)
+                {
+                    throw new InvalidOperationException("Выберите доступный сервер перед запуском игры.");
+                }
+
+                string gameExePath = GamePath + @"\Multi Theft Auto.exe";
+                if (!System.IO.File.Exists(gameExePath))
+                {
+                    throw new System.IO.FileNotFoundException("Исполняемый файл игры не найден. Запустите проверку файлов или переустановку игры.", gameExePath);
+                }
+
+                var startInfo = new System.Diagnostics.ProcessStartInfo
+                {
+                    FileName = gameExePath,
+                    WorkingDirectory = System.IO.Path.GetDirectoryName(gameExePath),
+                    Arguments = $"mtasa://{serversList[serverId].ip}:{serversList[serverId].port}/launcher/LAUNCHER_KEY_PLACEHOLDER",
+                    Verb = "runas",
+                    UseShellExecute = true
+                };
+
+                DownloadText = "Игра запущена...";
+                DownloadSize = "Если не отображается окно с игрой, напишите в техническую поддержку.";
+                IsDownloading = true;
+                // The game is marked started before Process.Start. The catch block resets both
+                // flags if starting fails, for example when the user declines the runas elevation
+                // prompt.
+                isGameStarted = true;
+
+                gameProcess = System.Diagnostics.Process.Start(startInfo);
+                if (gameProcess == null)
+                {
+                    throw new System.InvalidOperationException("Не удалось создать процесс игры.");
+                }
+
+                gameProcess.EnableRaisingEvents = true;
+
+                // Attach ONE Exited handler to handle cleanup when game closes.
+                // Do NOT call WaitForExit() here because we want the launcher to continue running.
+                gameProcess.Exited += (sender, e) =>
+                {
+                    Dispatcher.BeginInvoke(new Action(() =>
+                    {
+                        int exitCode = 0;
+                        // With an elevated game process, reading ExitCode may be denied, so 0 is
+                        // used instead.
+                        try { exitCode = gameProcess.ExitCode; } catch { }
+                        clearAfterExitGameProcess(exitCode);
+                        gameProcess.Dispose();
+                    }));
+                };
+
+                MinimizeToTaskbar();
+            }
+            catch (Exception ex)
+            {
+                IsDownloading = false;
+                isGameStarted = false;
+                DownloadText = "Не удалось запустить игру.";
+                DownloadSize = "";
+                DownloadSpeed = "";
+                ShowWebToast("Ошибка запуска", ex.Message, "error");
+                Project_Launcher.Utils.LauncherLog.Error("Game launch failed.", ex);
+            }
+        }
+
+        private void MinimizeToTaskbar()
+        {
+            ShowInTaskbar = true;
+            if (!IsVisible)
+            {
+                Show();
+            }
+            WindowState = WindowState.Minimized;
+        }
+
+        private bool ShouldInstallFromFullArchive()
+        {
+            if (string.IsNullOrWhiteSpace(Config.api?.urlGameArchive))
+            {
+                return false;
+            }
+
+            // Once the game executable exists, updates go file by file instead of re-downloading
+            // the whole archive.
+            if (File.Exists(Path.Combine(GamePath, "Multi Theft Auto.exe")))
+            {
+                return false;
+            }
+
+            if (!Directory.Exists(GamePath))
+            {
+                return true;
+            }
+
+            // The folder counts as empty when its only entries are leftover mtax_full_install*
+            // files. A previously interrupted archive download must not block the full-archive
+            // path.
+            return !Directory.EnumerateFileSystemEntries(GamePath)
+                .Any(path => !Path.GetFileName(path).StartsWith("mtax_full_install", StringComparison.OrdinalIgnoreCase));
+        }
+
+        private async Task DownloadAndExtractGameArchiveAsync(CancellationToken cancellationToken)
+        {
+            Directory.CreateDirectory(GamePath);
+
+            string archiveUrl = Config.api.urlGameArchive;
+            if (!archiveUrl.EndsWith(".zip", StringComparison.OrdinalIgnoreCase))
+            {
+                throw new InvalidOperationException("Полная установка поддерживает ZIP-архив. Проверьте urlGameArchive в api.json.");
+            }
+
+            string archivePath = Path.Combine(GamePath, "mtax_full_install.zip");
+            string partPath = archivePath + ".part";
+
+            DownloadText = "Загрузка полной версии игры...";
+            ConnectionStatusText = "Скачивание архива игры...";
+            DownloadProgress = 0;
+            DownloadSize = "";
+            DownloadSpeed = "";
+            _lastSpeedSampleBytes = 0;
+            _lastSpeedSampleTime = DateTime.UtcNow;
+            _downloadStartedAt = DateTime.UtcNow;
+            _smoothedDownloadSpeedBps = 0;
+
+            using (HttpClient client = CreateStreamingHttpClient(Timeout.InfiniteTimeSpan, 2))
+            {
+                long downloaded = 0;
+                long totalBytes = 0;
+
+                for (int attempt = 1; attempt <= 5; attempt++)
+                {
+                    try
+                    {
+                        await WaitForNetworkIfNeededAsync(cancellationToken);
+
+                        long existingBytes = File.Exists(partPath) ? new FileInfo(partPath).Length : 0;
+                        using (HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, archiveUrl))
+                        {
+                            if (existingBytes > 0)
+                            {
+                                request.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(existingBytes, null);
+                            }
+
+                            using (HttpResponseMessage response = await client.SendAsync(
+                                request,
+                                HttpCompletionOption.ResponseHeadersRead,
+                                cancellationToken))
+                            {
+                                // A 416 usually means the .part file is as long as the resource or
+                                // longer. Deleting it makes the next attempt start from zero
+                                // instead of looping on the same bad range.
+                                if (response.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable)
+                                {
+                                    TryDeleteFile(partPath);
+                                    throw new System.IO.IOException("Сервер отклонил докачку архива.");
+                                }
+
+                                response.EnsureSuccessStatusCode();
+
+                                bool canResume = CanResumeDownload(response, existingBytes);
+                                // The server ignored or mismatched the Range request, so the old
+                                // partial data cannot be continued. The file is reopened with
+                                // FileMode.Create below.
+                                if (existingBytes > 0 && !canResume)
+                                {
+                                    TryDeleteFile(partPath);
+                                    existingBytes = 0;
+                                }
+
+                                // On a 206, ContentLength covers only the remaining bytes, so the
+                                // bytes already on disk are added. For example, 300 MB left plus
+                                // 200 MB on disk gives a total of 500 MB. A missing length leaves
+                                // the total at 0 and marks it unknown.
+                                totalBytes = response.Content.Headers.ContentLength ?? 0;
+                                if (canResume)
+                                {
+                                    totalBytes = SaturatingAdd(totalBytes, existingBytes);
+                                }
+                                _totalKnown = totalBytes > 0;
+                                EnsureEnoughDiskSpace(totalBytes, "загрузки полной версии игры");
+                                downloaded = existingBytes;
+                                LogInstall($"Full archive download attempt {attempt}. existing={existingBytes}; total={totalBytes}; url={archiveUrl}");
+
+                                await using (Stream source = await response.Content.ReadAsStreamAsync(cancellationToken))
+                                await using (FileStream target = new FileStream(partPath, canResume ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None, 131072, true))
+                                {
+                                    byte[] buffer = new byte[131072];
+                                    DateTime lastUi = DateTime.UtcNow;
+                                    int read;
+
+                                    while ((read = await ReadWithStallTimeoutAsync(source, buffer, cancellationToken)) > 0)
+                                    {
+                                        await target.WriteAsync(buffer, 0, read, cancellationToken);
+                                        downloaded += read;
+
+                                        DateTime now = DateTime.UtcNow;
+                                        if ((now - lastUi).TotalMilliseconds >= 150)
+                                        {
+                                            UpdateProgress(downloaded, totalBytes);
+                                            lastUi = now;
+                                        }
+                                    }
+                                }
+
+                                UpdateProgress(downloaded, totalBytes);
+                                // The size check is skipped when the total is unknown (0). In that
+                                // case the ZIP validation below is the only completeness check.
+                                if (totalBytes > 0 && downloaded != totalBytes)
+                                {
+                                    throw new System.IO.IOException("Архив игры загружен не полностью.");
+                                }
+
+                                // A corrupt ZIP gets its .part file deleted before rethrowing.
+                                // InvalidDataException is retryable, so the next attempt
+                                // re-downloads from scratch instead of resuming corrupt bytes.
+                                try
+                                {
+                                    long archiveEntryBytes = ValidateZipArchive(partPath, "Архив игры поврежден или не является ZIP-файлом.");
+                                    EnsureEnoughDiskSpace(archiveEntryBytes, "распаковки полной версии игры");
+                                    // Leaving the loop is the only success path. After five failed
+                                    // attempts the last exception propagates, because the filter
+                                    // on the catch stops at attempt 5.
+                                    break;
+                                }
+                                catch (System.IO.InvalidDataException)
+                                {
+                                    TryDeleteFile(partPath);
+                                    throw;
+                                }
+                            }
+                        }
+                    }
+                    catch (Exception ex) when (IsRetryableDownloadError(ex) && attempt < 5 && !cancellationToken.IsCancellationRequested)
+                    {
+                        DownloadText = $"Соединение прервано. Повторная попытка {attempt + 1} из {5}...";
+                        ConnectionStatusText = "Докачка архива продолжится автоматически.";
+                        LogInstall($"Retry full archive. attempt={attempt + 1}; error={ex.Message}");
+                        await WaitForNetworkIfNeededAsync(cancellationToken);
+                        await Task.Delay(GetDownloadRetryDelay(attempt), cancellationToken);
+                    }
+                }
+
+                // This guards a loop that ended without a file, since every failure path on the
+                // last attempt rethrows.
+                if (!File.Exists(partPath))
+                {
+                    throw new System.IO.IOException("Архив игры не был загружен.");
+                }
+
+                // The file is renamed only after validation, so a file named mtax_full_install.zip
+                // is always a complete, validated archive.
+                File.Move(partPath, archivePath, true);
+                DownloadText = "Распаковка игры...";
+                ConnectionStatusText = "Распаковка архива игры...";
+                DownloadProgress = 99;
+                // Existing files are overwritten. The archive is deleted afterwards, and if
+                // extraction throws it stays in the game folder.
+                ZipFile.ExtractToDirectory(archivePath, GamePath, true);
+                TryDeleteFile(archivePath);
+                LogInstall("Full archive extracted.");
+            }
+        }
+        private async Task DownloadFilesAsZip(IEnumerable<GameFileData> filesToDownload, bool startGameAfterUpdate, CancellationToken cancellationToken, long? knownTotalBytesToDownload = null, bool? knownTotalKnown = null, bool skipSizeProbe = false, long initialCompletedBytes = 0)
+        {
+            // Manifest entries are de-duplicated by path without regard to case, keeping the first
+            // entry. Two parallel tasks writing the same .part file would otherwise collide.
+            // Entries with a blank path are dropped.
+            List<GameFileData> fileList = filesToDownload
+                .Where(file => !string.IsNullOrWhiteSpace(file.path))
+                .GroupBy(file => file.path, StringComparer.OrdinalIgnoreCase)
+                .Select(group => group.First())
+                .ToList();
+            // Records finished paths so a pause can compute what is left. It is a concurrent
+            // dictionary because files complete on several tasks at once.
+            var completedPaths = new System.Collections.Concurrent.ConcurrentDictionary<string, byte>(StringComparer.OrdinalIgnoreCase);
+            long totalBytesToDownload = knownTotalBytesToDownload ?? 0;
+
+            try
+            {
+                if (fileList.Count == 0)
+                {
+                    DownloadText = "Обновление не требуется.";
+                    IsDownloading = false;
+                    if (startGameAfterUpdate) LaunchGame();
+                    return;
+                }
+
+                DownloadText = "Подготовка к загрузке архива...";
+                ConnectionStatusText = "Подготовка обновления...";
+                IsDownloading = true;
+                DownloadProgress = 0;
+                DownloadSpeed = "";
+                DownloadSize = "";
+                _lastSpeedSampleBytes = 0;
+                _lastSpeedSampleTime = DateTime.UtcNow;
+                _downloadStartedAt = DateTime.UtcNow;
+                _smoothedDownloadSpeedBps = 0;
+
+                if (!skipSizeProbe)
+                {
+                    DownloadText = "Расчет размера загрузки...";
+                    ConnectionStatusText = "Оценка размера обновления...";
+                    totalBytesToDownload = CalculateTotalSizeFromManifest(fileList);
+                    if (totalBytesToDownload <= 0)
+                    {
+                        totalBytesToDownload = await TryCalculateTotalSizeQuickly(fileList, cancellationToken);
+                    }
+                }
+
+                // An explicit value from a resumed pause wins over the recomputed one. Otherwise
+                // the total is known only when it is positive.
+                _totalKnown = knownTotalKnown ?? totalBytesToDownload > 0;
+                // The pause state is seeded with the full plan before any download starts. A pause
+                // at any later point therefore always has a plan to resume from.
+                _pausedDownloadPlan = fileList;
+                _pausedTotalBytesToDownload = totalBytesToDownload;
+                _pausedCompletedBytes = initialCompletedBytes;
+                _pausedTotalKnown = _totalKnown;
+                EnsureEnoughDiskSpace(totalBytesToDownload, "загрузки файлов игры");
+                DownloadText = "Загрузка обновления...";
+                ConnectionStatusText = "Загрузка файлов обновления...";
+                HttpClient client = CreateStreamingHttpClient(Timeout.InfiniteTimeSpan, 4);
+                try
+                {
+                    // Forces identity encoding so the byte counts match the declared file sizes
+                    // and Range offsets refer to raw file bytes. With compressed responses, both
+                    // the size check and resume would break.
+                    client.DefaultRequestHeaders.AcceptEncoding.Clear();
+                    client.DefaultRequestHeaders.AcceptEncoding.Add(new System.Net.Http.Headers.StringWithQualityHeaderValue("identity"));
+                    var progressByFile = new System.Collections.Concurrent.ConcurrentDictionary<string, long>(StringComparer.OrdinalIgnoreCase);
+                    DateTime lastProgressUi = DateTime.UtcNow;
+                    int completedFiles = 0;
+
+                    // Progress is the sum of the latest byte count per in-flight file, plus the
+                    // bytes done before a resume. UI updates are throttled to every 750 ms, except
+                    // when the sum reaches the total.
+                    void ReportFileProgress(string fileName, long downloadedBytes)
+                    {
+                        progressByFile[fileName] = downloadedBytes;
+                        long currentBytes = initialCompletedBytes;
+                        foreach (long value in progressByFile.Values)
+                        {
+                            currentBytes = SaturatingAdd(currentBytes, Math.Max(0, value));
+                        }
+
+                        DateTime now = DateTime.UtcNow;
+                        if ((now - lastProgressUi).TotalMilliseconds >= 750 || currentBytes >= totalBytesToDownload)
+                        {
+                            UpdateProgress(currentBytes, totalBytesToDownload, completedFiles, fileList.Count);
+                            lastProgressUi = now;
+                        }
+                    }
+
+                    LogInstall($"Per-file download started. files={fileList.Count}; total={totalBytesToDownload}");
+                    List<GameFileData> remainingFiles = fileList;
+
+                    // Up to three passes run. Files that failed with a retryable error are
+                    // collected and tried again, one at a time after the first pass, with a
+                    // growing delay of 1.2 s and then 1.8 s.
+                    for (int pass = 1; pass <= 3 && remainingFiles.Count > 0; pass++)
+                    {
+                        int parallelism = DetermineDownloadParallelism(remainingFiles.Count, pass);
+                        if (pass > 1)
+                        {
+                            DownloadText = $"Повтор загрузки проблемных файлов ({remainingFiles.Count})...";
+                            ConnectionStatusText = $"Повторная попытка {pass - 1}: {remainingFiles.Count} файлов.";
+                            LogInstall($"Failed queue pass {pass}: {remainingFiles.Count} files; parallelism={parallelism}.");
+                            await WaitForNetworkIfNeededAsync(cancellationToken);
+                            await Task.Delay(TimeSpan.FromMilliseconds(600 * pass), cancellationToken);
+                        }
+                        else
+                        {
+                            LogInstall($"Download pass {pass}: {remainingFiles.Count} files; parallelism={parallelism}.");
+                        }
+
+                        var failedFiles = new System.Collections.Concurrent.ConcurrentBag<GameFileData>();
+                        // The semaphore caps concurrent transfers. All tasks are created at once
+                        // but wait here, so the parallelism value is the real limit.
+                        using var downloadGate = new SemaphoreSlim(parallelism, parallelism);
+
+                        async Task DownloadOneFileAsync(GameFileData file)
+                        {
+                            await downloadGate.WaitAsync(cancellationToken);
+                            try
+                            {
+                                await DownloadFileWithRetryAsync(client, file, ReportFileProgress, cancellationToken);
+                                completedPaths[file.path] = 0;
+
+                                // A finished file is removed from the in-flight map, so its bytes
+                                // drop out of the running sum. If no entry was present, a zero
+                                // entry is reported instead.
+                                if (!progressByFile.TryRemove(file.path, out _))
+                                {
+                                    ReportFileProgress(file.path, 0);
+                                }
+
+                                int doneFiles = Interlocked.Increment(ref completedFiles);
+                                long completedBytes = initialCompletedBytes;
+                                foreach (KeyValuePair<string, long> entry in progressByFile)
+                                {
+                                    completedBytes = SaturatingAdd(completedBytes, Math.Max(0, entry.Value));
+                                }
+
+                                UpdateProgress(completedBytes, totalBytesToDownload, doneFiles, fileList.Count);
+                                lastProgressUi = DateTime.UtcNow;
+                            }
+                            catch (Exception ex) when (IsRetryableFileError(ex) && !cancellationToken.IsCancellationRequested)
+                            {
+                                failedFiles.Add(file);
+                                LogInstall($"File queued for repeat. file={file.path}; error={ex.Message}");
+                            }
+                            finally
+                            {
+                                downloadGate.Release();
+                            }
+                        }
+
+                        await Task.WhenAll(remainingFiles.Select(DownloadOneFileAsync));
+
+                        // The bag may hold duplicates, so failed files are de-duplicated again by
+                        // path.
+                        remainingFiles = failedFiles
+                            .GroupBy(file => file.path, StringComparer.OrdinalIgnoreCase)
+                            .Select(group => group.First())
+                            .ToList();
+                    }
+
+                    if (remainingFiles.Count > 0)
+                    {
+                        throw new IOException($"Не удалось скачать {remainingFiles.Count} файлов после повторных попыток. Подробности в {InstallLogPath}.");
+                    }
+
+                    TryPersistLauncherConfigIfPresent(fileList.Select(file => file.path));
+                    LogInstall("Per-file download completed.");
+                    DownloadText = "Загрузка завершена!";
+                    ConnectionStatusText = "Обновление установлено.";
+                    DownloadProgress = 100;
+                    IsDownloading = false;
+                    IsDownloadRetryAvailable = false;
+                    _pausedDownloadPlan = null;
+                    _pausedTotalBytesToDownload = 0;
+                    _pausedCompletedBytes = 0;
+                    _pausedTotalKnown = false;
+
+                    if (startGameAfterUpdate) LaunchGame();
+                }
+                finally
+                {
+                    client?.Dispose();
+                }
+
+            }
+            catch (OperationCanceledException) when (_pauseRequested)
+            {
+                // On pause, only files not yet marked complete are kept. Partially downloaded
+                // files keep their .part data on disk and resume through the Range request.
+                _pausedDownloadPlan = fileList.Where(file => !completedPaths.ContainsKey(file.path)).ToList();
+                _pausedTotalBytesToDownload = totalBytesToDownload;
+                // Completed bytes on pause use the sizes of the finished files, so the resumed
+                // progress bar starts where it left off.
+                long completedBytes = fileList
+                    .Where(file => completedPaths.ContainsKey(file.path))
+                    .Select(GetDownloadedFileSize)
+                    .Aggregate(0L, SaturatingAdd);
+                _pausedCompletedBytes = SaturatingAdd(initialCompletedBytes, completedBytes);
+                _pausedTotalKnown = _totalKnown;
+                LogInstall($"Download paused. remaining={_pausedDownloadPlan.Count}; completed={completedPaths.Count}; completedBytes={_pausedCompletedBytes}; total={totalBytesToDownload}; known={_totalKnown}");
+                // The exception is rethrown so the caller sees the pause. The generic catch below
+                // does not run for it, so the status text is not turned into an error.
+                throw;
+            }
+            catch (Exception ex)
+            {
+                DownloadText = "Ошибка: " + ex.Message;
+                ConnectionStatusText = "Ошибка обновления: " + ex.Message;
+                IsDownloading = false;
+                LogInstall("DownloadFilesAsZip failed: " + ex);
+                throw;
+            }
+        }
+
+        
+        private async Task DownloadFileWithRetryAsync(HttpClient client, GameFileData file, Action<string, long> reportFileProgress, CancellationToken cancellationToken)
+        {
+            string remotePath = file.path;
+            Exception lastError = null;
+
+            // The local path is recomputed on every attempt. Each attempt re-reads the .part
+            // length so it can resume from what the previous attempt wrote.
+            for (int attempt = 1; attempt <= 5; attempt++)
+            {
+                string fullPath = GetLocalGameFilePath(remotePath);
+                string tempPath = fullPath + ".part";
+
+                try
+                {
+                    cancellationToken.ThrowIfCancellationRequested();
+                    await WaitForNetworkIfNeededAsync(cancellationToken);
+                    Directory.CreateDirectory(Path.GetDirectoryName(fullPath));
+
+                    long existingBytes = File.Exists(tempPath) ? new FileInfo(tempPath).Length : 0;
+
+                    using (HttpRequestMessage request = CreateGameDownloadRequest(HttpMethod.Get, remotePath))
+                    {
+                        if (existingBytes > 0)
+                        {
+                            request.Headers.Range = new System.Net.Http.Headers.RangeHeaderValue(existingBytes, null);
+                        }
+
+                        using (HttpResponseMessage response = await client.SendAsync(
+                            request,
+                            HttpCompletionOption.ResponseHeadersRead,
+                            cancellationToken))
+                        {
+                            if (response.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable)
+                            {
+                                TryDeleteFile(tempPath);
+                                throw new System.IO.IOException("Сервер отклонил докачку файла.");
+                            }
+
+                            response.EnsureSuccessStatusCode();
+
+                            bool canResume = CanResumeDownload(response, existingBytes);
+                            if (existingBytes > 0 && !canResume)
+                            {
+                                TryDeleteFile(tempPath);
+                                existingBytes = 0;
+                            }
+
+                            long attemptBytesDownloaded = existingBytes;
+                            reportFileProgress(remotePath, attemptBytesDownloaded);
+
+                            await using (Stream contentStream = await response.Content.ReadAsStreamAsync(cancellationToken))
+                            await using (FileStream fileStream = new FileStream(tempPath, canResume ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None, 131072, true))
+                            {
+                                byte[] buffer = new byte[131072];
+                                int bytesRead;
+
+                                while ((bytesRead = await ReadWithStallTimeoutAsync(contentStream, buffer, cancellationToken)) > 0)
+                                {
+                                    await fileStream.WriteAsync(buffer, 0, bytesRead, cancellationToken);
+                                    attemptBytesDownloaded += bytesRead;
+                                    reportFileProgress(remotePath, attemptBytesDownloaded);
+                                }
+                            }
+
+                            reportFileProgress(remotePath, attemptBytesDownloaded);
+
+                            // A file longer than declared cannot be fixed by resuming, so it is
+                            // deleted. A shorter one is kept and the retry continues from its end.
+                            long expectedSize = GetDeclaredFileSize(file);
+                            if (expectedSize > 0 && attemptBytesDownloaded != expectedSize)
+                            {
+                                if (attemptBytesDownloaded > expectedSize)
+                                {
+                                    TryDeleteFile(tempPath);
+                                }
+
+                                throw new System.IO.IOException($"Файл {remotePath} загружен не полностью: {attemptBytesDownloaded} из {expectedSize} байт.");
+                            }
+
+                            // A blank md5 or the value "no" skips the hash check. A mismatch
+                            // deletes the .part file so the retry downloads fresh bytes instead of
+                            // resuming bad ones.
+                            if (!string.IsNullOrWhiteSpace(file.md5) &&
+                                !string.Equals(file.md5, "no", StringComparison.OrdinalIgnoreCase) &&
+                                !await FileHashMatchesAsync(tempPath, file.md5, cancellationToken))
+                            {
+                                TryDeleteFile(tempPath);
+                                throw new System.IO.InvalidDataException("Контрольная сумма файла " + remotePath + " не совпадает с манифестом.");
+                            }
+
+                            // The target is replaced only after the size and hash checks pass. An
+                            // interrupted transfer never leaves a partial file under the real
+                            // name.
+                            File.Move(tempPath, fullPath, true);
+                            return;
+                        }
+                    }
+                }
+                catch (Exception ex) when (IsRetryableDownloadError(ex) && attempt < 5 && !cancellationToken.IsCancellationRequested)
+                {
+                    lastError = ex;
+                    ConnectionStatusText = $"Соединение прервано. Повторная попытка {attempt + 1} из {5}...";
+                    LogInstall($"Retry file {remotePath}. attempt={attempt + 1}; error={ex.Message}");
+                    await WaitForNetworkIfNeededAsync(cancellationToken);
+                    await Task.Delay(GetDownloadRetryDelay(attempt), cancellationToken);
+                }
+                catch
+                {
+                    throw;
+                }
+            }
+
+            throw new System.IO.IOException("Не удалось скачать файл " + remotePath + " после нескольких попыток.", lastError);
+        }
+
+        /// <summary>
+        /// Retry passes use a single connection to reduce load on a struggling link. The first pass
+        /// scales from 2 to 4 by file count, for example 50 files gives 3.
+        /// </summary>
+        private static int DetermineDownloadParallelism(int fileCount, int pass)
+        {
+            if (pass > 1) return 1;
+            if (fileCount >= 200) return 4;
+            if (fileCount >= 40) return 3;
+            return 2;
+        }
+
+        private async Task WaitForNetworkIfNeededAsync(CancellationToken cancellationToken)
+        {
+            if (Project_Launcher.Utils.Utils.CheckNetworkConnection())
+            {
+                return;
+            }
+
+            DownloadText = "Ожидание сети...";
+            ConnectionStatusText = "Соединение потеряно. Загрузка продолжится автоматически.";
+            LogInstall("Network unavailable. Waiting.");
+
+            // Waits up to about ten seconds, five checks two seconds apart. After that it returns
+            // anyway and lets the HTTP request decide, because the Windows network indicator can
+            // report offline while the connection works.
+            for (int check = 0; check < 5; check++)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                await Task.Delay(TimeSpan.FromSeconds(2), cancellationToken);
+                if (Project_Launcher.Utils.Utils.CheckNetworkConnection())
+                {
+                    ConnectionStatusText = "Соединение восстановлено. Продолжаем загрузку...";
+                    LogInstall("Network restored.");
+                    return;
+                }
+            }
+
+            ConnectionStatusText = "Windows не видит сеть. Пробуем подключиться напрямую...";
+            LogInstall("Windows network indicator is still offline; attempting HTTP request anyway.");
+        }
+
+        /// <summary>
+        /// Exponential backoff of 750 ms times 2^(attempt-1), capped at 12 s, plus 150–649 ms of
+        /// jitter. For example, attempt 3 waits 3000 ms plus jitter.
+        /// </summary>
+        private static TimeSpan GetDownloadRetryDelay(int attempt)
+        {
+            double delayMs = Math.Min(
+                12000,
+                750 * Math.Pow(2, Math.Max(0, attempt - 1)));
+
+            return TimeSpan.FromMilliseconds(delayMs + Random.Shared.Next(150, 650));
+        }
+
+        /// <summary>
+        /// TaskCanceledException is included because HttpClient reports its own timeouts that way.
+        /// The callers' filters also require the token to be uncancelled, so a user cancel is not
+        /// retried.
+        /// </summary>
+        private static bool IsRetryableDownloadError(Exception ex)
+        {
+            return ex is HttpRequestException
+                || ex is TaskCanceledException
+                || ex is IOException
+                || ex is InvalidDataException;
+        }
+
+        /// <summary>
+        /// Resume is accepted only for a 206 whose Content-Range starts exactly at the bytes
+        /// already on disk. A 200, or a range at another offset, means the server is sending from
+        /// some other point, and appending it would corrupt the .part file.
+        /// </summary>
+        private static bool CanResumeDownload(HttpResponseMessage response, long existingBytes)
+        {
+            if (existingBytes <= 0 || response.StatusCode != System.Net.HttpStatusCode.PartialContent)
+            {
+                return false;
+            }
+
+            var contentRange = response.Content.Headers.ContentRange;
+            return contentRange != null && contentRange.From == existingBytes && (!contentRange.To.HasValue || contentRange.To.Value >= existingBytes);
+        }
+
+        /// <summary>
+        /// Reads one chunk but gives up when no bytes arrive within DownloadReadStallTimeout. A
+        /// plain ReadAsync on a dead connection can hang forever, because the client timeout is
+        /// infinite. If the caller's token fired, an OperationCanceledException is thrown; if only
+        /// the stall timer fired, an IOException is thrown, which the retry filters treat as
+        /// retryable.
+        /// </summary>
+        private static async Task<int> ReadWithStallTimeoutAsync(Stream stream, byte[] buffer, CancellationToken cancellationToken)
+        {
+            using CancellationTokenSource readCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+            var readTask = stream.ReadAsync(buffer.AsMemory(0, buffer.Length), readCts.Token).AsTask();
+            Task timeoutTask = Task.Delay(DownloadReadStallTimeout, cancellationToken);
+
+            Task completed = await Task.WhenAny(readTask, timeoutTask);
+            if (completed == readTask)
+            {
+                return await readTask;
+            }
+
+            // Cancels the linked token so the abandoned read does not keep running against the
+            // shared buffer. The caller will refill that buffer on its next attempt.
+            readCts.Cancel();
+            // Checked before the stall IOException so a pause or cancel surfaces as
+            // OperationCanceledException. The pause handler in DownloadFilesAsZip only catches
+            // that type.
+            cancellationToken.ThrowIfCancellationRequested();
+            throw new IOException($"Загрузка не получает данные дольше {DownloadReadStallTimeout.TotalSeconds:0} секунд.");
+        }
+    }
+}
