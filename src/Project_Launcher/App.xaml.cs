@@ -73,6 +73,30 @@ public partial class App : System.Windows.Application
     }
 
     /// <summary>
+    /// Restores a hidden or minimized window and brings it in front of other programs' windows.
+    /// </summary>
+    public static void BringWindowToFront(Window window)
+    {
+        if (!window.IsVisible)
+        {
+            window.Show();
+        }
+
+        if (window.WindowState == WindowState.Minimized)
+        {
+            window.WindowState = WindowState.Normal;
+        }
+
+        window.Activate();
+        IntPtr handle = new System.Windows.Interop.WindowInteropHelper(window).Handle;
+        if (handle != IntPtr.Zero)
+        {
+            ShowWindowAsync(handle, SW_RESTORE);
+            SetForegroundWindow(handle);
+        }
+    }
+
+    /// <summary>
     /// This is async void, so every failure after the checks is caught below. Otherwise it would
     /// reach the global handlers as an unhandled exception.
     /// </summary>

@@ -37,6 +37,360 @@ using Microsoft.Web.WebView2.Core;
 
 namespace Project_Launcher {
     public partial class MainWindow: Window, INotifyPropertyChanged {
+    public MainWindow()
+    {
+        InitializeComponent();
+        _useEarlyAccessFiles = LoadUseEarlyAccessFilesPreference();
+        _gamePath = Registry.GetValue(Config.PROJECT_REGISTRY_KEY, GamePathValueName, null) is string { Length: > 0 } savedPath
+            ? savedPath
+            : Config.APP_PATH + "\\" + GameDirectoryName;
+        onlineTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
+        onlineTimer.Tick += updateOnlineTimer;
+        Loaded += (_, _) =>
+        {
+            InitializeMicroInteractions();
+            ApplyRoundedWindowClip();
+        };
+    }
+
+    /// <summary>
+    /// Shows the page, loads api.json, applies a newer launcher if there is one, then the
+    /// servers, news, account and online. A failure here ends start-up.
+    /// </summary>
+    public async Task BootstrapAsync()
+    {
+        IsInitializing = true;
+        InitializationText = LauncherStartingText;
+        await InitializeWebViewAsync();
+
+        InitializationText = "Загрузка настроек...";
+        Config.api = await apiService.GetBootstrapConfigAsync(Config.API_URL);
+        if (await TryStartLauncherUpdateAsync())
+        {
+            return;
+        }
+
+        InitializationText = "Загрузка серверов и новостей...";
+        var serversTask = apiService.GetServersAsync(Config.api.urlServers);
+        var newsTask = apiService.GetNewsAsync(Config.api.urlNews);
+        serversList = await serversTask ?? new List<Server>();
+        newsList = await newsTask ?? new List<News>();
+        getSelectedServer();
+
+        InitializationText = "Проверка аккаунта...";
+        await InitializeAuthStateAsync();
+        await updateOnline(-1);
+        onlineTimer.Start();
+
+        _startupDataReady = true;
+        IsInitializing = false;
+        ScheduleWebStateUpdate();
+    }
+
+    private async Task InitializeWebViewAsync()
+    {
+        // The browser profile lives beside the log folder, under the launcher's data folder.
+        string userDataFolder = Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(LauncherLog.StartupLogPath))!, "WebView2");
+        webViewEnvironment ??= await CoreWebView2Environment.CreateAsync(null, userDataFolder);
+        await LauncherWebView.EnsureCoreWebView2Async(webViewEnvironment);
+        var core = LauncherWebView.CoreWebView2;
+        if (!areWebViewEventsAttached)
+        {
+            core.WebMessageReceived += LauncherWebView_WebMessageReceived;
+            core.NavigationCompleted += LauncherWebView_NavigationCompleted;
+            core.ProcessFailed += LauncherWebView_ProcessFailed;
+            areWebViewEventsAttached = true;
+        }
+
+        core.Settings.AreDefaultContextMenusEnabled = false;
+        core.SetVirtualHostNameToFolderMapping(
+            WebUiHostName,
+            Path.Combine(Config.APP_PATH, "LauncherBundle", "Web"),
+            CoreWebView2HostResourceAccessKind.Deny);
+        core.Navigate($"https://{WebUiHostName}/index.html");
+    }
+
+    private void LauncherWebView_NavigationCompleted(object? sender, CoreWebView2NavigationCompletedEventArgs e)
+    {
+        isWebViewReady = e.IsSuccess;
+        if (!e.IsSuccess)
+        {
+            LauncherLog.Error($"Launcher page failed to load. Status={e.WebErrorStatus}.");
+            return;
+        }
+
+        SendWebState();
+    }
+
+    /// <summary>
+    /// A crashed page is reloaded; a lost browser process takes a new control. After three
+    /// recoveries the user is told once to restart the launcher.
+    /// </summary>
+    private async void LauncherWebView_ProcessFailed(object? sender, CoreWebView2ProcessFailedEventArgs e)
+    {
+        LauncherLog.Error($"WebView2 process failed. Kind={e.ProcessFailedKind}; reason={e.Reason}; exitCode={e.ExitCode}.");
+        bool browserExited = e.ProcessFailedKind == CoreWebView2ProcessFailedKind.BrowserProcessExited;
+        bool pageFailed = e.ProcessFailedKind is CoreWebView2ProcessFailedKind.RenderProcessExited
+            or CoreWebView2ProcessFailedKind.RenderProcessUnresponsive;
+        if (isWebViewRecoveryRunning || (!browserExited && !pageFailed))
+        {
+            return;
+        }
+
+        isWebViewRecoveryRunning = true;
+        isWebViewReady = false;
+        try
+        {
+            if (++webViewRecoveryAttempts > 3)
+            {
+                throw new InvalidOperationException("WebView2 keeps failing.");
+            }
+
+            if (browserExited)
+            {
+                var failedView = LauncherWebView;
+                int position = RootShell.Children.IndexOf(failedView);
+                RootShell.Children.Remove(failedView);
+                failedView.Dispose();
+                LauncherWebView = new Microsoft.Web.WebView2.Wpf.WebView2 { DefaultBackgroundColor = failedView.DefaultBackgroundColor };
+                RootShell.Children.Insert(position, LauncherWebView);
+                webViewEnvironment = null;
+                areWebViewEventsAttached = false;
+                await InitializeWebViewAsync();
+            }
+            else
+            {
+                LauncherWebView.CoreWebView2.Reload();
+            }
+        }
+        catch (Exception exception)
+        {
+            LauncherLog.Error("WebView2 recovery failed.", exception);
+            if (!hasShownWebViewFailureDialog)
+            {
+                hasShownWebViewFailureDialog = true;
+                MessageBox.Show(
+                    "Интерфейс лаунчера перестал отвечать. Перезапустите лаунчер." + Environment.NewLine + "Журнал: " + LauncherLog.StartupLogPath,
+                    "MTA X Launcher",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+            }
+        }
+        finally
+        {
+            isWebViewRecoveryRunning = false;
+        }
+    }
+
+    /// <summary>
+    /// Each message from the page names its action in "type"; its fields are read with
+    /// GetString and TryGetInt.
+    /// </summary>
+    private async void LauncherWebView_WebMessageReceived(object? sender, CoreWebView2WebMessageReceivedEventArgs e)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(e.WebMessageAsJson);
+            var root = document.RootElement;
+            switch (GetString(root, "type"))
+            {
+                case "ready":
+                    isWebViewReady = true;
+                    SendWebState();
+                    break;
+                case "navigate":
+                    if (TryGetInt(root, "page", out int page))
+                    {
+                        onNavigationClicked(page);
+                    }
+                    break;
+                case "selectServer":
+                    if (TryGetInt(root, "index", out int serverIndex))
+                    {
+                        SelectServerByIndex(serverIndex);
+                        ScheduleWebStateUpdate();
+                    }
+                    break;
+                case "play":
+                    await PlayFromUiAsync();
+                    break;
+                case "checkFiles":
+                    await CheckFilesFromUiAsync();
+                    break;
+                case "launchWithoutCheck":
+                    LaunchWithoutFileCheckFromUi();
+                    break;
+                case "openNews":
+                    if (TryGetInt(root, "index", out int newsIndex) && newsIndex >= 0 && newsIndex < newsList.Count)
+                    {
+                        SelectedNews = newsIndex;
+                    }
+                    break;
+                case "closeNews":
+                    SelectedNews = -1;
+                    break;
+                case "openLink":
+                    OpenLink(GetString(root, "url"));
+                    break;
+                case "minimize":
+                    WindowState = WindowState.Minimized;
+                    break;
+                case "maximize":
+                    maximize_Click(this, new RoutedEventArgs());
+                    break;
+                case "close":
+                    exit_Click(this, new RoutedEventArgs());
+                    break;
+                case "drag":
+                    BeginNativeWindowDrag();
+                    break;
+                case "login":
+                    AuthLoginOrEmail = GetString(root, "loginOrEmail");
+                    SetLoginPasswordFromWeb(GetString(root, "password"));
+                    await LoginAsync();
+                    break;
+                case "register":
+                    RegisterLogin = GetString(root, "login");
+                    RegisterEmail = GetString(root, "email");
+                    SetRegisterPasswordsFromWeb(GetString(root, "password"), GetString(root, "passwordRepeat"));
+                    await RegisterAsync();
+                    break;
+                case "confirmEmail":
+                    AuthConfirmationCode = GetString(root, "code");
+                    await ConfirmEmailAsync();
+                    break;
+                case "resendCode":
+                    await ResendConfirmationCodeAsync();
+                    break;
+                case "refreshAuth":
+                    await RefreshAuthStateAsync();
+                    break;
+                case "logout":
+                    Logout();
+                    break;
+                case "setUseEarlyAccessFiles":
+                    if (CanUseEarlyAccessFilesToggle)
+                    {
+                        UseEarlyAccessFiles = root.TryGetProperty("value", out var value) && value.ValueKind == JsonValueKind.True;
+                    }
+                    ScheduleWebStateUpdate();
+                    break;
+                case "chooseGamePath":
+                    ChooseGamePath();
+                    break;
+                case "confirmGamePathChange":
+                    ConfirmGamePathChange(root.TryGetProperty("confirmed", out var confirmed) && confirmed.ValueKind == JsonValueKind.True);
+                    break;
+            }
+        }
+        catch (Exception exception)
+        {
+            LauncherLog.Error("Web message handling failed.", exception);
+            ShowWebToast("Ошибка лаунчера", exception.Message, "error");
+        }
+    }
+
+    /// <summary>
+    /// Only web addresses are opened, in the default browser.
+    /// </summary>
+    private static void OpenLink(string url)
+    {
+        if (Uri.TryCreate(url, UriKind.Absolute, out var uri) && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps))
+        {
+            Process.Start(new ProcessStartInfo(uri.AbsoluteUri) { UseShellExecute = true });
+        }
+    }
+
+    /// <summary>
+    /// The chosen folder waits in _pendingGamePath until the page confirms it.
+    /// </summary>
+    private void ChooseGamePath()
+    {
+        if (IsDownloading || isGameStarted)
+        {
+            ShowWebToast("Папка игры", "Дождитесь окончания загрузки или закройте игру.", "error");
+            return;
+        }
+
+        using var dialog = new System.Windows.Forms.FolderBrowserDialog
+        {
+            Description = "Выберите папку для игры",
+            UseDescriptionForTitle = true,
+            SelectedPath = GamePath
+        };
+        if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK || string.IsNullOrWhiteSpace(dialog.SelectedPath))
+        {
+            return;
+        }
+
+        _pendingGamePath = dialog.SelectedPath;
+        ShowWebGamePathConfirmation(GamePath, _pendingGamePath);
+    }
+
+    private void ConfirmGamePathChange(bool confirmed)
+    {
+        if (confirmed && !string.IsNullOrWhiteSpace(_pendingGamePath) && !IsDownloading && !isGameStarted)
+        {
+            GamePath = _pendingGamePath;
+            ShowWebToast("Папка игры", "Папка игры изменена: " + GamePath, "success");
+        }
+
+        _pendingGamePath = null;
+    }
+
+    /// <summary>
+    /// Returns true when a newer launcher was staged and its script started; the launcher is
+    /// then shutting down. A failed update is logged and the running version goes on.
+    /// </summary>
+    private async Task<bool> TryStartLauncherUpdateAsync()
+    {
+        Version runningVersion = typeof(MainWindow).Assembly.GetName().Version ?? new Version(0, 0);
+        if (!Version.TryParse(Config.api.launcherVersion, out Version? availableVersion)
+            || availableVersion <= runningVersion
+            || string.IsNullOrWhiteSpace(Config.api.urlLauncherUpdate))
+        {
+            return false;
+        }
+
+        try
+        {
+            LauncherLog.Info($"Launcher update {runningVersion} -> {availableVersion} started.");
+            InitializationText = $"Загрузка обновления лаунчера {availableVersion}...";
+            Directory.CreateDirectory(Config.DOWNLOADS_PATH);
+            string archivePath = Path.Combine(Config.DOWNLOADS_PATH, LauncherUpdateArchiveName);
+            string stagingPath = Path.Combine(Config.DOWNLOADS_PATH, LauncherUpdateStagingDirectoryName);
+            await DownloadLauncherUpdateAsync(Config.api.urlLauncherUpdate, archivePath);
+
+            if (Directory.Exists(stagingPath))
+            {
+                Directory.Delete(stagingPath, recursive: true);
+            }
+
+            ExtractLauncherUpdatePayload(archivePath, stagingPath);
+            ValidateLauncherUpdatePayloadVersion(GetLauncherUpdatePayloadPath(stagingPath), availableVersion);
+            string scriptPath = CreateLauncherUpdateScript(stagingPath);
+            TryDeleteFile(archivePath);
+
+            Process.Start(new ProcessStartInfo("cmd.exe", $"/c \"{scriptPath}\"")
+            {
+                UseShellExecute = false,
+                CreateNoWindow = true,
+                WindowStyle = ProcessWindowStyle.Hidden,
+                WorkingDirectory = Config.DOWNLOADS_PATH
+            });
+            LauncherLog.Info("Launcher update script started. Shutting down.");
+            InitializationText = "Установка обновления лаунчера...";
+            Application.Current.Shutdown();
+            return true;
+        }
+        catch (Exception exception)
+        {
+            LauncherLog.Error("Launcher update failed. Continuing with the running version.", exception);
+            InitializationText = LauncherStartingText;
+            return false;
+        }
+    }
+
     private async Task DownloadLauncherUpdateAsync(string url, string targetPath)
     {
         using var client = CreateStreamingHttpClient(Timeout.InfiniteTimeSpan, 2);
@@ -492,32 +846,9 @@ namespace Project_Launcher {
                 true,
                 _pausedCompletedBytes);
         }
-        catch (OperationCanceledException)
-        {
-            if (_pauseRequested)
-            {
-                DownloadText = "Загрузка приостановлена.";
-                ConnectionStatusText = "Нажмите \"Продолжить\", чтобы докачать файлы.";
-                IsDownloadPaused = true;
-                LogInstall("Resume paused again.");
-            }
-            else
-            {
-                DownloadText = "Операция отменена.";
-                ConnectionStatusText = "Проверка файлов отменена.";
-                LogInstall("Resume cancelled.");
-            }
-
-            IsDownloading = false;
-        }
         catch (Exception exception)
         {
-            DownloadText = $"Ошибка: {exception.Message}";
-            ConnectionStatusText = $"Ошибка обновления: {exception.Message}";
-            IsDownloadRetryAvailable = true;
-            ShowWebToast("Ошибка обновления", exception.Message, "error");
-            LogInstall($"Resume failed: {exception}");
-            IsDownloading = false;
+            EndInterruptedGameUpdate(exception, "Resume");
         }
         finally
         {
@@ -569,6 +900,55 @@ namespace Project_Launcher {
             serversList[i].IsSelected = i == index;
         }
     }
+    public bool IsWebUiReady => isWebViewReady;
+    public int CurrentPage { get => _currentPage; set => SetWebProperty(ref _currentPage, value); }
+    public int SelectedNews { get => _selectedNews; set => SetWebProperty(ref _selectedNews, value); }
+    public int TotalOnline { get => _totalOnline; set => SetWebProperty(ref _totalOnline, value); }
+    public int PeakOnline { get => _peakOnline; set => SetWebProperty(ref _peakOnline, value); }
+    public string StatusText { get => _statusText; set => SetWebProperty(ref _statusText, value); }
+    public string ConnectionStatusText { get => _connectionStatusText; set => SetWebProperty(ref _connectionStatusText, value); }
+    public bool IsInitializing { get => _isInitializing; set => SetWebProperty(ref _isInitializing, value); }
+    public string InitializationText { get => _initializationText; set => SetWebProperty(ref _initializationText, value); }
+    public bool IsDownloading { get => _isDownloading; set => SetWebProperty(ref _isDownloading, value); }
+    public int DownloadProgress { get => _downloadProgress; set => SetWebProperty(ref _downloadProgress, value); }
+    public string DownloadText { get => _downloadText; set => SetWebProperty(ref _downloadText, value); }
+    public string DownloadSize { get => _downloadSize; set => SetWebProperty(ref _downloadSize, value); }
+    public string DownloadSpeed { get => _downloadSpeed; set => SetWebProperty(ref _downloadSpeed, value); }
+    public bool IsDownloadPaused { get => _isDownloadPaused; set => SetWebProperty(ref _isDownloadPaused, value); }
+    public bool IsDownloadRetryAvailable { get => _isDownloadRetryAvailable; set => SetWebProperty(ref _isDownloadRetryAvailable, value); }
+    public bool IsMaximized { get => _isMaximized; set => SetWebProperty(ref _isMaximized, value); }
+
+    /// <summary>
+    /// The game folder is kept in the registry.
+    /// </summary>
+    public string GamePath
+    {
+        get => _gamePath;
+        set
+        {
+            if (SetWebProperty(ref _gamePath, value))
+            {
+                Registry.SetValue(Config.PROJECT_REGISTRY_KEY, GamePathValueName, value);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Every property that the page shows raises its change and queues a state update.
+    /// </summary>
+    private bool SetWebProperty<T>(ref T field, T value, [System.Runtime.CompilerServices.CallerMemberName] string propertyName = "")
+    {
+        if (EqualityComparer<T>.Default.Equals(field, value))
+        {
+            return false;
+        }
+
+        field = value;
+        OnPropertyChanged(propertyName);
+        ScheduleWebStateUpdate();
+        return true;
+    }
+
     private void ScheduleWebStateUpdate()
     {
         if (!Dispatcher.CheckAccess())
@@ -719,6 +1099,27 @@ namespace Project_Launcher {
             8);
         ApplyNativeRoundedWindowRegion();
     }
+    /// <summary>
+    /// Windows 11 rounds the borderless window through DWM; older systems get a rounded region
+    /// in device pixels.
+    /// </summary>
+    private void ApplyNativeRoundedWindowRegion()
+    {
+        nint handle = new WindowInteropHelper(this).Handle;
+        if (handle == 0)
+        {
+            return;
+        }
+
+        int cornerPreference = DWMWCP_ROUND;
+        DwmSetWindowAttribute(handle, DWMWA_WINDOW_CORNER_PREFERENCE, ref cornerPreference, sizeof(int));
+        var dpi = VisualTreeHelper.GetDpi(this);
+        int width = (int)Math.Ceiling(ActualWidth * dpi.DpiScaleX);
+        int height = (int)Math.Ceiling(ActualHeight * dpi.DpiScaleY);
+        int diameter = (int)Math.Round(WindowCornerRadius * 2 * dpi.DpiScaleX);
+        SetWindowRgn(handle, CreateRoundRectRgn(0, 0, width + 1, height + 1, diameter, diameter), true);
+    }
+
     private void BeginNativeWindowDrag()
     {
         if (WindowState == WindowState.Maximized || IsMaximized)
@@ -812,6 +1213,75 @@ namespace Project_Launcher {
     private async void updateOnlineTimer(object? sender, EventArgs ea)
     {
         await updateOnline(-1);
+    }
+
+    /// <summary>
+    /// Marks the server saved by SelectServerByIndex as selected and returns its index; a missing
+    /// or stale value selects the first server.
+    /// </summary>
+    private int getSelectedServer()
+    {
+        int index = Registry.GetValue(Config.PROJECT_REGISTRY_KEY, "server", 0) is int saved ? saved : 0;
+        if (index < 0 || index >= serversList.Count)
+        {
+            index = 0;
+        }
+
+        for (int i = 0; i < serversList.Count; i++)
+        {
+            serversList[i].IsSelected = i == index;
+        }
+
+        return index;
+    }
+
+    /// <summary>
+    /// Reads the online of one server, or of all with -1. Only one run goes at a time; a run
+    /// that hangs is given up after 30 seconds.
+    /// </summary>
+    private async Task updateOnline(int index)
+    {
+        if (isOnlineUpdateRunning || string.IsNullOrWhiteSpace(Config.api?.urlMonitoring))
+        {
+            return;
+        }
+
+        isOnlineUpdateRunning = true;
+        onlineUpdateCancellation?.Dispose();
+        onlineUpdateCancellation = new CancellationTokenSource(TimeSpan.FromSeconds(30));
+        var cancellationToken = onlineUpdateCancellation.Token;
+        int failures = 0;
+        try
+        {
+            var servers = index < 0 ? serversList.ToList() : serversList.Skip(index).Take(1).ToList();
+            await Task.WhenAll(servers.Select(async server =>
+            {
+                try
+                {
+                    string url = Config.api.urlMonitoring
+                        .Replace("{ip}", Uri.EscapeDataString(server.ip ?? string.Empty))
+                        .Replace("{port}", server.port.ToString());
+                    var data = (await monitoringClient.GetJsonAsync<GameMonitoringWrap>(url, cancellationToken))?.Response;
+                    server.CurrentOnline = data?.numplayers ?? 0;
+                    server.MaxPlayers = data?.maxplayers ?? 0;
+                }
+                catch (Exception exception)
+                {
+                    failures++;
+                    LauncherLog.Warning($"Online of server {server.name} could not be read: {exception.Message}");
+                }
+            }));
+
+            updateTotalAndPeakOnline();
+            StatusText = failures == 0
+                ? $"Онлайн обновлён в {DateTime.Now:HH:mm}."
+                : $"Не удалось получить онлайн серверов: {failures} из {servers.Count}.";
+            ScheduleWebStateUpdate();
+        }
+        finally
+        {
+            isOnlineUpdateRunning = false;
+        }
     }
 
     private void updateTotalAndPeakOnline()

@@ -17,6 +17,7 @@ using System.IO.Compression;
 using System.Security.Cryptography;
 using Microsoft.Web.WebView2.Core;
 using Project_Launcher.Utils;
+using Project_Launcher.Services;
 
 namespace Project_Launcher
 {
@@ -195,6 +196,429 @@ namespace Project_Launcher
                 Show();
             }
             WindowState = WindowState.Minimized;
+        }
+
+        private void clearAfterExitGameProcess(int exitCode)
+        {
+            isGameStarted = false;
+            IsDownloading = false;
+            DownloadText = exitCode == 0 ? "Игра закрыта." : $"Игра завершилась с кодом {exitCode}.";
+            DownloadSize = "";
+            DownloadSpeed = "";
+            if (exitCode != 0)
+            {
+                Project_Launcher.Utils.LauncherLog.Warning($"Game process exited with code {exitCode}.");
+            }
+
+            // isGameStarted is a plain field, so the page is told about it explicitly.
+            ScheduleWebStateUpdate();
+            App.BringWindowToFront(this);
+        }
+
+        /// <summary>
+        /// The one entry for Play and for Check files: installs from the full archive into an
+        /// empty folder, then compares the folder with the manifest and downloads what differs.
+        /// A pause, a cancel and a failure end it as they end a resumed download.
+        /// </summary>
+        private async Task checkGameUpdates(bool startAfterUpdate)
+        {
+            if (!await gameUpdateLock.WaitAsync(0))
+            {
+                ConnectionStatusText = "Загрузка уже выполняется.";
+                return;
+            }
+
+            gameUpdateCancellation?.Cancel();
+            gameUpdateCancellation?.Dispose();
+            gameUpdateCancellation = new CancellationTokenSource();
+            var cancellationToken = gameUpdateCancellation.Token;
+            _pauseRequested = false;
+            _resumeStartGameAfterUpdate = startAfterUpdate;
+            _hasFileActivity = true;
+            IsDownloading = true;
+            DownloadProgress = 0;
+            DownloadSize = "";
+            DownloadSpeed = "";
+            DownloadText = "Проверка файлов игры...";
+            ConnectionStatusText = "Получение списка файлов...";
+            LogInstall($"Game update started. path={GamePath}; startAfterUpdate={startAfterUpdate}");
+
+            try
+            {
+                if (ShouldInstallFromFullArchive())
+                {
+                    await DownloadAndExtractGameArchiveAsync(cancellationToken);
+                }
+
+                var manifest = await apiService.GetFilesManifestAsync(
+                    Config.api.urlFiles,
+                    UseEarlyAccessFiles && CanUseEarlyAccessFilesToggle,
+                    PreferEarlyAccessHeaderName,
+                    cancellationToken);
+                manifestDownloadsRequireAuthorization = string.Equals(
+                    manifest.GetHeader(DownloadModeHeaderName), ProtectedDownloadMode, StringComparison.OrdinalIgnoreCase);
+                // Without a declared base the files lie beside the manifest.
+                string downloadBase = manifest.GetHeader(DownloadBaseHeaderName);
+                gameDownloadBaseUri = string.IsNullOrWhiteSpace(downloadBase)
+                    ? new Uri(new Uri(Config.api.urlFiles), ".")
+                    : new Uri(downloadBase.TrimEnd('/') + "/");
+                List<GameFileData> files = manifest.Value ?? new List<GameFileData>();
+
+                DownloadText = "Проверка файлов игры...";
+                ConnectionStatusText = $"Проверка файлов: {files.Count}.";
+                List<GameFileData> filesToDownload = await FindChangedFilesAsync(files, cancellationToken);
+                LogInstall($"Local check finished. files={files.Count}; changed={filesToDownload.Count}; protected={manifestDownloadsRequireAuthorization}");
+
+                await DownloadFilesAsZip(filesToDownload, startAfterUpdate, cancellationToken);
+                File.WriteAllText(Path.Combine(GamePath, GameRootMarkerName), DateTime.UtcNow.ToString("O"));
+            }
+            catch (Exception exception)
+            {
+                EndInterruptedGameUpdate(exception, "Game update");
+            }
+            finally
+            {
+                gameUpdateLock.Release();
+            }
+        }
+
+        /// <summary>
+        /// Ends a check or a resumed download that stopped early. A pause keeps the plan so Play
+        /// can continue it; a failure offers a retry.
+        /// </summary>
+        private void EndInterruptedGameUpdate(Exception exception, string operation)
+        {
+            if (exception is OperationCanceledException)
+            {
+                if (_pauseRequested)
+                {
+                    DownloadText = "Загрузка приостановлена.";
+                    ConnectionStatusText = "Нажмите \"Продолжить\", чтобы докачать файлы.";
+                    IsDownloadPaused = true;
+                    LogInstall($"{operation} paused.");
+                }
+                else
+                {
+                    DownloadText = "Операция отменена.";
+                    ConnectionStatusText = "Проверка файлов отменена.";
+                    LogInstall($"{operation} cancelled.");
+                }
+            }
+            else
+            {
+                DownloadText = $"Ошибка: {exception.Message}";
+                ConnectionStatusText = $"Ошибка обновления: {exception.Message}";
+                IsDownloadRetryAvailable = true;
+                ShowWebToast("Ошибка обновления", exception.Message, "error");
+                LogInstall($"{operation} failed: {exception}");
+            }
+
+            IsDownloading = false;
+        }
+
+        /// <summary>
+        /// A file needs downloading when it is missing, has another size or another md5.
+        /// </summary>
+        private async Task<List<GameFileData>> FindChangedFilesAsync(List<GameFileData> files, CancellationToken cancellationToken)
+        {
+            var changed = new System.Collections.Concurrent.ConcurrentDictionary<GameFileData, byte>();
+            int checkedFiles = 0;
+            IProgress<int> progress = new Progress<int>(done =>
+            {
+                DownloadProgress = files.Count == 0 ? 100 : done * 100 / files.Count;
+                DownloadSize = $"Проверено файлов: {done} из {files.Count}";
+            });
+
+            await Parallel.ForEachAsync(
+                files.Where(file => !string.IsNullOrWhiteSpace(file.path)),
+                new ParallelOptions { MaxDegreeOfParallelism = FileCheckParallelism, CancellationToken = cancellationToken },
+                async (file, token) =>
+                {
+                    string localPath = GetLocalGameFilePath(file.path);
+                    long declaredSize = GetDeclaredFileSize(file);
+                    bool upToDate = File.Exists(localPath)
+                        && (declaredSize <= 0 || new FileInfo(localPath).Length == declaredSize)
+                        && (string.IsNullOrWhiteSpace(file.md5)
+                            || string.Equals(file.md5, "no", StringComparison.OrdinalIgnoreCase)
+                            || await FileHashMatchesAsync(localPath, file.md5, token));
+                    if (!upToDate)
+                    {
+                        changed[file] = 0;
+                    }
+
+                    progress.Report(Interlocked.Increment(ref checkedFiles));
+                });
+
+            return files.Where(changed.ContainsKey).ToList();
+        }
+
+        private void UpdateProgress(long downloadedBytes, long totalBytes, int completedFiles = 0, int fileCount = 0)
+        {
+            DateTime now = DateTime.UtcNow;
+            double seconds = (now - _lastSpeedSampleTime).TotalSeconds;
+            if (seconds >= 0.5)
+            {
+                double sample = Math.Max(0, downloadedBytes - _lastSpeedSampleBytes) / seconds;
+                // Smoothing keeps the shown speed from jumping with every chunk.
+                _smoothedDownloadSpeedBps = _smoothedDownloadSpeedBps <= 0 ? sample : _smoothedDownloadSpeedBps * 0.7 + sample * 0.3;
+                _lastSpeedSampleBytes = downloadedBytes;
+                _lastSpeedSampleTime = now;
+            }
+
+            if (_totalKnown && totalBytes > 0)
+            {
+                DownloadProgress = (int)Math.Clamp(downloadedBytes * 100 / totalBytes, 0, 100);
+                DownloadSize = $"{Utils.Utils.FormatFileSize(downloadedBytes)} из {Utils.Utils.FormatFileSize(totalBytes)}";
+            }
+            else
+            {
+                // With no known total the file count is the only measure of progress.
+                DownloadProgress = fileCount > 0 ? completedFiles * 100 / fileCount : DownloadProgress;
+                DownloadSize = Utils.Utils.FormatFileSize(downloadedBytes);
+            }
+
+            if (fileCount > 0)
+            {
+                DownloadSize += $" (файлов: {completedFiles} из {fileCount})";
+            }
+
+            DownloadSpeed = Utils.Utils.FormatRate(_smoothedDownloadSpeedBps);
+        }
+
+        private static long SaturatingAdd(long left, long right)
+        {
+            long sum = unchecked(left + right);
+            // Overflow gives a sum whose sign differs from both operands.
+            if (((left ^ sum) & (right ^ sum)) < 0)
+            {
+                return left < 0 ? long.MinValue : long.MaxValue;
+            }
+
+            return sum;
+        }
+
+        private static void LogInstall(string message)
+        {
+            try
+            {
+                lock (InstallLogSync)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(InstallLogPath));
+                    File.AppendAllText(InstallLogPath, $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss.fff}] {message}{Environment.NewLine}");
+                }
+            }
+            catch
+            {
+                // The install log is only a diagnostic aid.
+            }
+        }
+
+        private void EnsureEnoughDiskSpace(long requiredBytes, string purpose)
+        {
+            string root = Path.GetPathRoot(Path.GetFullPath(GamePath));
+            if (requiredBytes <= 0 || string.IsNullOrEmpty(root))
+            {
+                return;
+            }
+
+            long available = new DriveInfo(root).AvailableFreeSpace;
+            if (available < requiredBytes)
+            {
+                throw new InvalidOperationException(
+                    $"Недостаточно места на диске для {purpose}: нужно {Utils.Utils.FormatFileSize(requiredBytes)}, свободно {Utils.Utils.FormatFileSize(available)}.");
+            }
+        }
+
+        private static HttpClient CreateStreamingHttpClient(TimeSpan timeout, int maxConnections)
+        {
+            var handler = new SocketsHttpHandler
+            {
+                ConnectTimeout = TimeSpan.FromSeconds(15),
+                PooledConnectionLifetime = TimeSpan.FromMinutes(5),
+                MaxConnectionsPerServer = maxConnections
+            };
+            var client = new HttpClient(handler) { Timeout = timeout };
+            client.DefaultRequestHeaders.UserAgent.ParseAdd("MTA-X-Launcher/1.0");
+            return client;
+        }
+
+        /// <summary>
+        /// Files are addressed relative to the manifest's download base; protected downloads carry
+        /// the account's token.
+        /// </summary>
+        private HttpRequestMessage CreateGameDownloadRequest(HttpMethod method, string remotePath)
+        {
+            string relativePath = string.Join("/", remotePath.Replace('\\', '/')
+                .Split('/', StringSplitOptions.RemoveEmptyEntries)
+                .Select(Uri.EscapeDataString));
+            var request = new HttpRequestMessage(method, new Uri(gameDownloadBaseUri, relativePath));
+            string accessToken = manifestDownloadsRequireAuthorization ? AuthSessionStore.GetValidAccessToken() : null;
+            if (!string.IsNullOrWhiteSpace(accessToken))
+            {
+                request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", accessToken);
+            }
+
+            return request;
+        }
+
+        /// <summary>
+        /// Manifest paths use '/'. A path that would leave the game folder is refused.
+        /// </summary>
+        private string GetLocalGameFilePath(string remotePath)
+        {
+            string root = Path.GetFullPath(GamePath);
+            string fullPath = Path.GetFullPath(Path.Combine(root, remotePath.Replace('/', Path.DirectorySeparatorChar).TrimStart(Path.DirectorySeparatorChar)));
+            if (!fullPath.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
+            {
+                throw new InvalidOperationException("Путь файла в манифесте выходит за папку игры: " + remotePath);
+            }
+
+            return fullPath;
+        }
+
+        /// <summary>
+        /// Manifests name the size under one of several keys; the first positive one counts.
+        /// </summary>
+        private static long GetDeclaredFileSize(GameFileData file)
+        {
+            return new[] { file.size, file.length, file.bytes, file.fileSize }.FirstOrDefault(size => size > 0);
+        }
+
+        private long GetDownloadedFileSize(GameFileData file)
+        {
+            long declaredSize = GetDeclaredFileSize(file);
+            if (declaredSize > 0)
+            {
+                return declaredSize;
+            }
+
+            string localPath = GetLocalGameFilePath(file.path);
+            return File.Exists(localPath) ? new FileInfo(localPath).Length : 0;
+        }
+
+        private static async Task<bool> FileHashMatchesAsync(string path, string expectedMd5, CancellationToken cancellationToken)
+        {
+            await using FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read, 131072, true);
+            byte[] hash = await MD5.HashDataAsync(stream, cancellationToken);
+            return string.Equals(Convert.ToHexString(hash), expectedMd5.Trim(), StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// The total is known only when every file declares its size; otherwise 0.
+        /// </summary>
+        private static long CalculateTotalSizeFromManifest(List<GameFileData> files)
+        {
+            long total = 0;
+            foreach (GameFileData file in files)
+            {
+                long size = GetDeclaredFileSize(file);
+                if (size <= 0)
+                {
+                    return 0;
+                }
+
+                total = SaturatingAdd(total, size);
+            }
+
+            return total;
+        }
+
+        /// <summary>
+        /// Asks the server for the sizes the manifest lacks. Gives 0 when any size stays unknown
+        /// or the probe fails, so the download goes on with an unknown total.
+        /// </summary>
+        private async Task<long> TryCalculateTotalSizeQuickly(List<GameFileData> files, CancellationToken cancellationToken)
+        {
+            long total = 0;
+            int unknownSizes = 0;
+            try
+            {
+                using HttpClient client = CreateStreamingHttpClient(TimeSpan.FromSeconds(15), SizeProbeParallelism);
+                await Parallel.ForEachAsync(
+                    files,
+                    new ParallelOptions { MaxDegreeOfParallelism = SizeProbeParallelism, CancellationToken = cancellationToken },
+                    async (file, token) =>
+                    {
+                        long size = GetDeclaredFileSize(file);
+                        if (size <= 0)
+                        {
+                            using HttpRequestMessage request = CreateGameDownloadRequest(HttpMethod.Head, file.path);
+                            using HttpResponseMessage response = await client.SendAsync(request, token);
+                            size = response.IsSuccessStatusCode ? response.Content.Headers.ContentLength ?? 0 : 0;
+                        }
+
+                        if (size > 0)
+                        {
+                            Interlocked.Add(ref total, size);
+                        }
+                        else
+                        {
+                            Interlocked.Increment(ref unknownSizes);
+                        }
+                    });
+            }
+            catch (Exception ex) when (!cancellationToken.IsCancellationRequested)
+            {
+                LogInstall("Size probe failed: " + ex.Message);
+                return 0;
+            }
+
+            return unknownSizes == 0 ? total : 0;
+        }
+
+        /// <summary>
+        /// A file that failed for network or disk reasons gets another pass; anything else ends
+        /// the update.
+        /// </summary>
+        private static bool IsRetryableFileError(Exception ex)
+        {
+            return IsRetryableDownloadError(ex) || ex is UnauthorizedAccessException;
+        }
+
+        /// <summary>
+        /// Once files have landed in the game folder, its path is saved, so the launcher finds the
+        /// game after a restart even when the default folder was never chosen. Never throws: the
+        /// files are in place whatever happens here.
+        /// </summary>
+        private void TryPersistLauncherConfigIfPresent(IEnumerable<string> downloadedPaths)
+        {
+            try
+            {
+                if (downloadedPaths.Any(path => File.Exists(GetLocalGameFilePath(path))))
+                {
+                    Microsoft.Win32.Registry.SetValue(Config.PROJECT_REGISTRY_KEY, GamePathValueName, GamePath);
+                }
+            }
+            catch (Exception ex)
+            {
+                LogInstall("Launcher config could not be saved: " + ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// Never throws. A file that cannot be deleted now, usually because it is locked, is
+        /// handed to Windows to delete at the next restart.
+        /// </summary>
+        private static void TryDeleteFile(string path)
+        {
+            try
+            {
+                File.Delete(path);
+            }
+            catch (Exception deleteError)
+            {
+                try
+                {
+                    if (File.Exists(path) && !MoveFileEx(path, null, MOVEFILE_DELAY_UNTIL_REBOOT))
+                    {
+                        Project_Launcher.Utils.LauncherLog.Warning($"File could not be deleted: {path}. {deleteError.Message}");
+                    }
+                }
+                catch
+                {
+                    // Nothing more can be done about this file.
+                }
+            }
         }
 
         private bool ShouldInstallFromFullArchive()

@@ -1,4 +1,5 @@
 using Microsoft.Win32;
+using Project_Launcher.Models;
 using Project_Launcher.Utils;
 using System;
 using System.Collections.Generic;
@@ -100,6 +101,53 @@ namespace Project_Launcher
         private bool _hasFileActivity;
         private bool _isMaximized;
         private const int MOVEFILE_DELAY_UNTIL_REBOOT = 4;
+        private const string GamePathValueName = "game_path";
+        private const string WebUiHostName = "launcher.ui";
+        private static readonly TimeSpan DownloadReadStallTimeout = TimeSpan.FromSeconds(30);
+        private static readonly string InstallLogPath = System.IO.Path.Combine(
+            System.IO.Path.GetDirectoryName(LauncherLog.StartupLogPath)!, InstallLogName);
+        private static readonly object InstallLogSync = new();
+        private static readonly HttpClient AuthHttpClient = CreateAuthHttpClient();
+        private static readonly JsonSerializerOptions AuthJsonOptions = new(JsonSerializerDefaults.Web);
+        private static readonly Brush AuthInfoBackgroundBrush = new SolidColorBrush(Color.FromRgb(0x1B, 0x26, 0x38));
+        private static readonly Brush AuthInfoBorderBrush = new SolidColorBrush(Color.FromRgb(0x3B, 0x5B, 0x8C));
+        private static readonly Brush AuthSuccessBackgroundBrush = new SolidColorBrush(Color.FromRgb(0x17, 0x2E, 0x22));
+        private static readonly Brush AuthSuccessBorderBrush = new SolidColorBrush(Color.FromRgb(0x2F, 0x8A, 0x57));
+        private static readonly Brush AuthErrorBackgroundBrush = new SolidColorBrush(Color.FromRgb(0x35, 0x1A, 0x1D));
+        private static readonly Brush AuthErrorBorderBrush = new SolidColorBrush(Color.FromRgb(0xB0, 0x3A, 0x44));
+        private readonly DispatcherTimer resendCooldownTimer = new();
+        private readonly SemaphoreSlim gameUpdateLock = new(1, 1);
+        private readonly Project_Launcher.Services.LauncherApiService apiService = new();
+        private readonly Project_Launcher.Services.LauncherApiClient monitoringClient = new(TimeSpan.FromSeconds(10));
+        private List<Server> serversList = new();
+        private List<News> newsList = new();
+        private string _authStatusText = string.Empty;
+        private string _authCurrentLogin = "Гость";
+        private string _authCurrentEmail = "-";
+        private string _authLoginOrEmail = string.Empty;
+        private string _registerLogin = string.Empty;
+        private string _registerEmail = string.Empty;
+        private string _authConfirmationEmail = string.Empty;
+        private string _authConfirmationCode = string.Empty;
+        private string _authDebugConfirmationCode = string.Empty;
+        private bool _useEarlyAccessFiles;
+        private string loginPassword = string.Empty;
+        private string registerPassword = string.Empty;
+        private string registerPasswordRepeat = string.Empty;
+        private int _selectedNews = -1;
+        private int _totalOnline;
+        private string _statusText = string.Empty;
+        private string _connectionStatusText = string.Empty;
+        private bool _isInitializing = true;
+        private string _initializationText = LauncherStartingText;
+        private string _downloadText = string.Empty;
+        private string _downloadSize = string.Empty;
+        private string _downloadSpeed = string.Empty;
+        private string _gamePath;
+        private Uri gameDownloadBaseUri;
+        private bool _totalKnown;
+        private DateTime _lastSpeedSampleTime;
+        private DateTime _downloadStartedAt;
 
         [DllImport("gdi32.dll")]
         private static extern nint CreateRoundRectRgn(int left, int top, int right, int bottom, int width, int height);
@@ -118,6 +166,13 @@ namespace Project_Launcher
 
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
         private static extern bool MoveFileEx(string lpExistingFileName, string lpNewFileName, int dwFlags);
+
+        public event PropertyChangedEventHandler? PropertyChanged;
+
+        private void OnPropertyChanged(string propertyName)
+        {
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
 
         public bool IsAuthApiConfigured
         {
@@ -640,6 +695,160 @@ namespace Project_Launcher
             }
 
             await RefreshAuthStateAsync(showSuccessMessage: false);
+        }
+
+        private async Task LoginAsync()
+        {
+            if (!EnsureAuthApiConfigured())
+            {
+                return;
+            }
+
+            if (string.IsNullOrWhiteSpace(AuthLoginOrEmail) || !HasLoginPassword)
+            {
+                SetAuthStatus("Введите логин или почту и пароль.", AuthStatusLevel.Error);
+                return;
+            }
+
+            var token = await PostAuthAsync<AuthTokenResponse>("login", new { login = AuthLoginOrEmail.Trim(), password = loginPassword });
+            if (token is null)
+            {
+                return;
+            }
+
+            if (string.IsNullOrWhiteSpace(token.AccessToken))
+            {
+                SetAuthStatus("Сервер авторизации не выдал токен доступа.", AuthStatusLevel.Error);
+                return;
+            }
+
+            AuthSessionStore.Save(token.AccessToken, DateTimeOffset.FromUnixTimeSeconds(token.ExpiresAt));
+            ClearLoginForm();
+            await RefreshAuthStateAsync(showSuccessMessage: false);
+        }
+
+        private async Task RegisterAsync()
+        {
+            if (!EnsureAuthApiConfigured())
+            {
+                return;
+            }
+
+            if (string.IsNullOrWhiteSpace(RegisterLogin) || string.IsNullOrWhiteSpace(RegisterEmail) || !HasRegisterPassword)
+            {
+                SetAuthStatus("Заполните логин, почту и пароль.", AuthStatusLevel.Error);
+                return;
+            }
+
+            if (registerPassword != registerPasswordRepeat)
+            {
+                SetAuthStatus("Пароли не совпадают.", AuthStatusLevel.Error);
+                return;
+            }
+
+            var reply = await PostAuthAsync<AuthCodeResponse>("register",
+                new { login = RegisterLogin.Trim(), email = RegisterEmail.Trim(), password = registerPassword });
+            if (reply is null)
+            {
+                return;
+            }
+
+            AuthConfirmationEmail = string.IsNullOrWhiteSpace(reply.Email) ? RegisterEmail.Trim() : reply.Email;
+            AuthDebugConfirmationCode = reply.DebugCode ?? string.Empty;
+            StartResendCooldown(reply.ResendCooldownSeconds > 0 ? reply.ResendCooldownSeconds : DefaultResendCooldownSeconds);
+            ClearRegisterForm(clearIdentityFields: false);
+            SetAuthStatus($"Аккаунт создан. Введите код из письма, отправленного на {AuthConfirmationEmail}.", AuthStatusLevel.Success);
+        }
+
+        private async Task ConfirmEmailAsync()
+        {
+            if (!EnsureAuthApiConfigured())
+            {
+                return;
+            }
+
+            var code = AuthConfirmationCode?.Trim();
+            if (string.IsNullOrWhiteSpace(AuthConfirmationEmail) || string.IsNullOrWhiteSpace(code))
+            {
+                SetAuthStatus("Введите код подтверждения из письма.", AuthStatusLevel.Error);
+                return;
+            }
+
+            if (await PostAuthAsync<AuthCodeResponse>("confirm-email", new { email = AuthConfirmationEmail, code }) is null)
+            {
+                return;
+            }
+
+            ClearConfirmationForm(clearEmail: true);
+            if (IsAuthenticated)
+            {
+                await RefreshAuthStateAsync();
+                return;
+            }
+
+            SetAuthStatus("Почта подтверждена. Теперь войдите в аккаунт.", AuthStatusLevel.Success);
+        }
+
+        private async Task ResendConfirmationCodeAsync()
+        {
+            if (!CanResendConfirmationCode || !EnsureAuthApiConfigured())
+            {
+                return;
+            }
+
+            var reply = await PostAuthAsync<AuthCodeResponse>("resend-code", new { email = AuthConfirmationEmail });
+            if (reply is null)
+            {
+                return;
+            }
+
+            AuthDebugConfirmationCode = reply.DebugCode ?? string.Empty;
+            StartResendCooldown(reply.ResendCooldownSeconds > 0 ? reply.ResendCooldownSeconds : DefaultResendCooldownSeconds);
+            SetAuthStatus($"Новый код отправлен на {AuthConfirmationEmail}.", AuthStatusLevel.Success);
+        }
+
+        private void Logout()
+        {
+            if (IsAuthBusy)
+            {
+                return;
+            }
+
+            AuthSessionStore.Clear();
+            ClearLoginForm();
+            ApplyGuestState("Вы вышли из аккаунта.");
+        }
+
+        /// <summary>
+        /// Sends one account call with a JSON body. A refusal or a connection failure is shown as
+        /// the status and gives null; an empty reply body gives an empty object.
+        /// </summary>
+        private async Task<T?> PostAuthAsync<T>(string relativePath, object body) where T : class, new()
+        {
+            IsAuthBusy = true;
+            try
+            {
+                using var request = CreateAuthorizedRequest(HttpMethod.Post, BuildAuthUrl(relativePath));
+                request.Content = JsonContent.Create(body);
+                using var response = await AuthHttpClient.SendAsync(request);
+                if (!response.IsSuccessStatusCode)
+                {
+                    SetAuthStatus(await ReadApiErrorAsync(response), AuthStatusLevel.Error);
+                    return null;
+                }
+
+                var content = await response.Content.ReadAsStringAsync();
+                return string.IsNullOrWhiteSpace(content) ? new T() : JsonSerializer.Deserialize<T>(content, AuthJsonOptions) ?? new T();
+            }
+            catch (Exception ex)
+            {
+                SetAuthStatus($"Не удалось связаться с сервером авторизации: {ex.Message}", AuthStatusLevel.Error);
+                return null;
+            }
+            finally
+            {
+                IsAuthBusy = false;
+            }
         }
 
         private async Task RefreshAuthStateAsync(bool showSuccessMessage = true)
