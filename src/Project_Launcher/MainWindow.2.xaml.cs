@@ -84,7 +84,6 @@ namespace Project_Launcher {
 
         _startupDataReady = true;
         IsInitializing = false;
-        ScheduleWebStateUpdate();
     }
 
     private async Task InitializeWebViewAsync()
