@@ -44,6 +44,14 @@ internal sealed class LoopbackServer : IDisposable
                 return;
             }
 
+            _ = Task.Run(() => RespondAsync(context));
+        }
+    }
+
+    private async Task RespondAsync(HttpListenerContext context)
+    {
+        try
+        {
             using var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8);
             Requests.Enqueue((context.Request.Url!.PathAndQuery, (WebHeaderCollection)context.Request.Headers, await reader.ReadToEndAsync()));
             Reply reply = handler(context.Request);
@@ -55,8 +63,14 @@ internal sealed class LoopbackServer : IDisposable
 
             byte[] body = Encoding.UTF8.GetBytes(reply.Body);
             context.Response.ContentType = "application/json";
+            context.Response.ContentLength64 = body.Length;
             await context.Response.OutputStream.WriteAsync(body);
             context.Response.Close();
+        }
+        catch (Exception)
+        {
+            // The client may stop reading early, as the launcher does with an oversized reply.
+            context.Response.Abort();
         }
     }
 

@@ -56,8 +56,8 @@ namespace Project_Launcher.Utils
          // 1.46.
          int magnitude = (int)Math.Log(value, 1024);
          decimal scaledValue = (decimal)value / (1L << (magnitude * 10));
-         // A value that would round to 1000 or more shows in the next unit instead, e.g. 1,023,900
-         // bytes prints as 1.0 MB rather than 999.9 KB.
+         // A value that would round to 1000 or more shows in the next unit instead, e.g. 1,023,980
+         // bytes prints as 1.0 MB rather than 1000.0 KB.
          if (Math.Round(scaledValue, decimalPlaces) >= 1000)
          {
             magnitude++;
