@@ -101,7 +101,6 @@ namespace Project_Launcher {
             areWebViewEventsAttached = true;
         }
 
-        core.Settings.AreDefaultContextMenusEnabled = false;
         core.SetVirtualHostNameToFolderMapping(
             WebUiHostName,
             Path.Combine(Config.APP_PATH, "LauncherBundle", "Web"),

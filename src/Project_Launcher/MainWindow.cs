@@ -270,6 +270,7 @@ namespace Project_Launcher
                 LogInstall($"Local check finished. files={files.Count}; changed={filesToDownload.Count}; protected={manifestDownloadsRequireAuthorization}");
 
                 await DownloadFilesAsZip(filesToDownload, startAfterUpdate, cancellationToken);
+                Directory.CreateDirectory(GamePath);
                 File.WriteAllText(Path.Combine(GamePath, GameRootMarkerName), DateTime.UtcNow.ToString("O"));
             }
             catch (Exception exception)

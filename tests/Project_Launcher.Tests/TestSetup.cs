@@ -18,5 +18,9 @@ internal static class TestSetup
         Directory.CreateDirectory(folder);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", folder);
         Environment.SetEnvironmentVariable("LOCALAPPDATA", folder);
+        AppDomain.CurrentDomain.ProcessExit += (_, _) =>
+        {
+            try { Directory.Delete(folder, recursive: true); } catch (IOException) { }
+        };
     }
 }
