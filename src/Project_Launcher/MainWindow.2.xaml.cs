@@ -818,18 +818,11 @@ namespace Project_Launcher {
             return;
         }
 
-        if (!await gameUpdateLock.WaitAsync(0))
+        if (await BeginGameUpdateAsync(startAfterUpdate) is not CancellationToken cancellationToken)
         {
-            ConnectionStatusText = "Загрузка уже выполняется.";
             return;
         }
 
-        gameUpdateCancellation?.Cancel();
-        gameUpdateCancellation?.Dispose();
-        gameUpdateCancellation = new CancellationTokenSource();
-        var cancellationToken = gameUpdateCancellation.Token;
-        _pauseRequested = false;
-        _resumeStartGameAfterUpdate = startAfterUpdate;
         IsDownloadPaused = false;
         LogInstall($"Resume paused download. files={pausedPlan.Count}; total={_pausedTotalBytesToDownload}; known={_pausedTotalKnown}");
 

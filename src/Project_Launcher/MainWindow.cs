@@ -222,18 +222,11 @@ namespace Project_Launcher
         /// </summary>
         private async Task checkGameUpdates(bool startAfterUpdate)
         {
-            if (!await gameUpdateLock.WaitAsync(0))
+            if (await BeginGameUpdateAsync(startAfterUpdate) is not CancellationToken cancellationToken)
             {
-                ConnectionStatusText = "Загрузка уже выполняется.";
                 return;
             }
 
-            gameUpdateCancellation?.Cancel();
-            gameUpdateCancellation?.Dispose();
-            gameUpdateCancellation = new CancellationTokenSource();
-            var cancellationToken = gameUpdateCancellation.Token;
-            _pauseRequested = false;
-            _resumeStartGameAfterUpdate = startAfterUpdate;
             _hasFileActivity = true;
             IsDownloading = true;
             DownloadProgress = 0;
@@ -281,6 +274,26 @@ namespace Project_Launcher
             {
                 gameUpdateLock.Release();
             }
+        }
+
+        /// <summary>
+        /// Takes the one-at-a-time lock and a fresh cancellation for a check or a resumed
+        /// download; null when one is already running. The caller releases gameUpdateLock.
+        /// </summary>
+        private async Task<CancellationToken?> BeginGameUpdateAsync(bool startAfterUpdate)
+        {
+            if (!await gameUpdateLock.WaitAsync(0))
+            {
+                ConnectionStatusText = "Загрузка уже выполняется.";
+                return null;
+            }
+
+            gameUpdateCancellation?.Cancel();
+            gameUpdateCancellation?.Dispose();
+            gameUpdateCancellation = new CancellationTokenSource();
+            _pauseRequested = false;
+            _resumeStartGameAfterUpdate = startAfterUpdate;
+            return gameUpdateCancellation.Token;
         }
 
         /// <summary>
