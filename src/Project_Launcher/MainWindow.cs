@@ -352,9 +352,7 @@ namespace Project_Launcher
                     long declaredSize = GetDeclaredFileSize(file);
                     bool upToDate = File.Exists(localPath)
                         && (declaredSize <= 0 || new FileInfo(localPath).Length == declaredSize)
-                        && (string.IsNullOrWhiteSpace(file.md5)
-                            || string.Equals(file.md5, "no", StringComparison.OrdinalIgnoreCase)
-                            || await FileHashMatchesAsync(localPath, file.md5, token));
+                        && (!HasManifestHash(file) || await FileHashMatchesAsync(localPath, file.md5, token));
                     if (!upToDate)
                     {
                         changed[file] = 0;
@@ -508,6 +506,14 @@ namespace Project_Launcher
 
             string localPath = GetLocalGameFilePath(file.path);
             return File.Exists(localPath) ? new FileInfo(localPath).Length : 0;
+        }
+
+        /// <summary>
+        /// A blank md5 or the value "no" means the manifest asks for no hash check.
+        /// </summary>
+        private static bool HasManifestHash(GameFileData file)
+        {
+            return !string.IsNullOrWhiteSpace(file.md5) && !string.Equals(file.md5, "no", StringComparison.OrdinalIgnoreCase);
         }
 
         private static async Task<bool> FileHashMatchesAsync(string path, string expectedMd5, CancellationToken cancellationToken)
@@ -1124,8 +1130,7 @@ namespace Project_Launcher
                             // A blank md5 or the value "no" skips the hash check. A mismatch
                             // deletes the .part file so the retry downloads fresh bytes instead of
                             // resuming bad ones.
-                            if (!string.IsNullOrWhiteSpace(file.md5) &&
-                                !string.Equals(file.md5, "no", StringComparison.OrdinalIgnoreCase) &&
+                            if (HasManifestHash(file) &&
                                 !await FileHashMatchesAsync(tempPath, file.md5, cancellationToken))
                             {
                                 TryDeleteFile(tempPath);
