@@ -304,7 +304,7 @@ namespace Project_Launcher {
     /// </summary>
     private void ChooseGamePath()
     {
-        if (IsDownloading || isGameStarted)
+        if (IsDownloading || IsDownloadPaused || isGameStarted)
         {
             ShowWebToast("Папка игры", "Дождитесь окончания загрузки или закройте игру.", "error");
             return;
@@ -327,7 +327,7 @@ namespace Project_Launcher {
 
     private void ConfirmGamePathChange(bool confirmed)
     {
-        if (confirmed && !string.IsNullOrWhiteSpace(_pendingGamePath) && !IsDownloading && !isGameStarted)
+        if (confirmed && !string.IsNullOrWhiteSpace(_pendingGamePath) && !IsDownloading && !IsDownloadPaused && !isGameStarted)
         {
             GamePath = _pendingGamePath;
             ShowWebToast("Папка игры", "Папка игры изменена: " + GamePath, "success");
@@ -925,7 +925,7 @@ namespace Project_Launcher {
     }
 
     /// <summary>
-    /// Every property that the page shows raises its change and queues a state update.
+    /// Every property that the page shows raises its change, which queues a state update.
     /// </summary>
     private bool SetWebProperty<T>(ref T field, T value, [System.Runtime.CompilerServices.CallerMemberName] string propertyName = "")
     {
@@ -936,7 +936,6 @@ namespace Project_Launcher {
 
         field = value;
         OnPropertyChanged(propertyName);
-        ScheduleWebStateUpdate();
         return true;
     }
 

@@ -899,9 +899,9 @@ namespace Project_Launcher
                     DateTime lastProgressUi = DateTime.UtcNow;
                     int completedFiles = 0;
 
-                    // Progress is the sum of the latest byte count per in-flight file, plus the
-                    // bytes done before a resume. UI updates are throttled to every 750 ms, except
-                    // when the sum reaches the total.
+                    // Progress is the sum of the latest byte count per started file (a finished
+                    // one at its full size), plus the bytes done before a resume. UI updates are
+                    // throttled to every 750 ms, except when the sum reaches the total.
                     void ReportFileProgress(string fileName, long downloadedBytes)
                     {
                         progressByFile[fileName] = downloadedBytes;
@@ -954,13 +954,9 @@ namespace Project_Launcher
                                 await DownloadFileWithRetryAsync(client, file, ReportFileProgress, cancellationToken);
                                 completedPaths[file.path] = 0;
 
-                                // A finished file is removed from the in-flight map, so its bytes
-                                // drop out of the running sum. If no entry was present, a zero
-                                // entry is reported instead.
-                                if (!progressByFile.TryRemove(file.path, out _))
-                                {
-                                    ReportFileProgress(file.path, 0);
-                                }
+                                // A finished file keeps its full size in the running sum, so the
+                                // bar only grows and ends at the total.
+                                progressByFile[file.path] = GetDownloadedFileSize(file);
 
                                 int doneFiles = Interlocked.Increment(ref completedFiles);
                                 long completedBytes = initialCompletedBytes;

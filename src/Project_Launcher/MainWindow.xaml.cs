@@ -172,6 +172,7 @@ namespace Project_Launcher
         private void OnPropertyChanged(string propertyName)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+            ScheduleWebStateUpdate();
         }
 
         public bool IsAuthApiConfigured
