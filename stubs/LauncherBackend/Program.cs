@@ -70,8 +70,13 @@ string NewCode() => RandomNumberGenerator.GetInt32(0, 1_000_000).ToString("D6");
 byte[] HashPassword(string password, byte[] salt) =>
     Rfc2898DeriveBytes.Pbkdf2(password, salt, 100_000, HashAlgorithmName.SHA256, 32);
 
-void SendCode(User user) =>
+// Gives the user a fresh code, starts its resend cooldown and "mails" it to the console.
+void SendCode(User user)
+{
+    user.Code = NewCode();
+    user.CodeSentAt = DateTimeOffset.UtcNow;
     Console.WriteLine($"[mail] Код подтверждения для {user.Email} ({user.Login}): {user.Code}");
+}
 
 // --- Launcher configuration, servers, news ---
 
@@ -148,8 +153,6 @@ app.MapPost("/auth/register", (RegisterRequest body) =>
             return Error(409, "Этот логин уже занят");
         if (users.Any(u => u.Email.Equals(user.Email, StringComparison.OrdinalIgnoreCase)))
             return Error(409, "Этот e-mail уже зарегистрирован");
-        user.Code = NewCode();
-        user.CodeSentAt = DateTimeOffset.UtcNow;
         users.Add(user);
         SendCode(user);
         return Results.Json(new { email = user.Email, debugCode = user.Code, resendCooldownSeconds = ResendCooldown });
@@ -179,8 +182,6 @@ app.MapPost("/auth/resend-code", (ResendRequest body) =>
         var wait = ResendCooldown - (int)(DateTimeOffset.UtcNow - user.CodeSentAt).TotalSeconds;
         if (wait > 0)
             return Error(429, $"Повторная отправка возможна через {wait} с");
-        user.Code = NewCode();
-        user.CodeSentAt = DateTimeOffset.UtcNow;
         SendCode(user);
         return Results.Json(new { debugCode = user.Code, resendCooldownSeconds = ResendCooldown });
     }
