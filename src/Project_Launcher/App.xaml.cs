@@ -57,7 +57,8 @@ public partial class App : System.Windows.Application
     /// </summary>
     public static void ShowLauncherWindow()
     {
-        var window = mainWindow ?? Current.MainWindow;
+        // Current.MainWindow may be read only on the UI thread.
+        var window = mainWindow ?? (Current?.Dispatcher.CheckAccess() == true ? Current.MainWindow : null);
         if (window == null)
         {
             return;

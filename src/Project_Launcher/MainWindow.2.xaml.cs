@@ -601,7 +601,7 @@ namespace Project_Launcher {
             .AppendLine("exit /b 23")
             .ToString();
 
-        File.WriteAllText(scriptPath, content, new UTF8Encoding(encoderShouldEmitUTF8Identifier: true));
+        File.WriteAllText(scriptPath, content, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
         return scriptPath;
     }
 

@@ -941,10 +941,16 @@ namespace Project_Launcher
         private void ApplyGuestState(string statusText)
         {
             IsAuthenticated = false;
-            // The guest state keeps the confirmation address and the cooldown, so a pending e-mail
-            // confirmation stays visible after sign-out or session expiry.
+            // The guest state keeps an unconfirmed address and the cooldown, so a pending e-mail
+            // confirmation stays visible after sign-out or session expiry. A confirmed address is
+            // dropped, so the confirmation section does not come back for a confirmed account.
             AuthCurrentLogin = "Гость";
             AuthCurrentEmail = "-";
+            if (IsEmailConfirmed)
+            {
+                AuthConfirmationEmail = string.Empty;
+            }
+
             IsEmailConfirmed = false;
             HasEarlyAccess = false;
             SetAuthStatus(statusText, AuthStatusLevel.Info);
