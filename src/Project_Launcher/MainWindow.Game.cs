@@ -262,7 +262,7 @@ namespace Project_Launcher
                 List<GameFileData> filesToDownload = await FindChangedFilesAsync(files, cancellationToken);
                 LogInstall($"Local check finished. files={files.Count}; changed={filesToDownload.Count}; protected={manifestDownloadsRequireAuthorization}");
 
-                await DownloadFilesAsZip(filesToDownload, startAfterUpdate, cancellationToken);
+                await DownloadGameFilesAsync(filesToDownload, startAfterUpdate, cancellationToken);
                 Directory.CreateDirectory(GamePath);
                 File.WriteAllText(Path.Combine(GamePath, GameRootMarkerName), DateTime.UtcNow.ToString("O"));
             }
@@ -828,7 +828,7 @@ namespace Project_Launcher
                 LogInstall("Full archive extracted.");
             }
         }
-        private async Task DownloadFilesAsZip(IEnumerable<GameFileData> filesToDownload, bool startGameAfterUpdate, CancellationToken cancellationToken, long? knownTotalBytesToDownload = null, bool? knownTotalKnown = null, bool skipSizeProbe = false, long initialCompletedBytes = 0)
+        private async Task DownloadGameFilesAsync(IEnumerable<GameFileData> filesToDownload, bool startGameAfterUpdate, CancellationToken cancellationToken, long? knownTotalBytesToDownload = null, bool? knownTotalKnown = null, bool skipSizeProbe = false, long initialCompletedBytes = 0)
         {
             // Manifest entries are de-duplicated by path without regard to case, keeping the first
             // entry. Two parallel tasks writing the same .part file would otherwise collide.
@@ -1038,7 +1038,7 @@ namespace Project_Launcher
                 DownloadText = "Ошибка: " + ex.Message;
                 ConnectionStatusText = "Ошибка обновления: " + ex.Message;
                 IsDownloading = false;
-                LogInstall("DownloadFilesAsZip failed: " + ex);
+                LogInstall("DownloadGameFilesAsync failed: " + ex);
                 throw;
             }
         }
@@ -1265,7 +1265,7 @@ namespace Project_Launcher
             // shared buffer. The caller will refill that buffer on its next attempt.
             readCts.Cancel();
             // Checked before the stall IOException so a pause or cancel surfaces as
-            // OperationCanceledException. The pause handler in DownloadFilesAsZip only catches
+            // OperationCanceledException. The pause handler in DownloadGameFilesAsync only catches
             // that type.
             cancellationToken.ThrowIfCancellationRequested();
             throw new IOException($"Загрузка не получает данные дольше {DownloadReadStallTimeout.TotalSeconds:0} секунд.");

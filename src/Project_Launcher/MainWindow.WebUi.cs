@@ -45,7 +45,7 @@ namespace Project_Launcher {
             ? savedPath
             : Config.APP_PATH + "\\" + GameDirectoryName;
         onlineTimer = new DispatcherTimer { Interval = TimeSpan.FromMinutes(1) };
-        onlineTimer.Tick += updateOnlineTimer;
+        onlineTimer.Tick += OnlineTimer_Tick;
         Loaded += (_, _) =>
         {
             InitializeMicroInteractions();
@@ -828,7 +828,7 @@ namespace Project_Launcher {
 
         try
         {
-            await DownloadFilesAsZip(
+            await DownloadGameFilesAsync(
                 pausedPlan,
                 startAfterUpdate,
                 cancellationToken,
@@ -1200,7 +1200,7 @@ namespace Project_Launcher {
             OpacityProperty,
             new DoubleAnimation(opacity, duration) { EasingFunction = easing });
     }
-    private async void updateOnlineTimer(object? sender, EventArgs ea)
+    private async void OnlineTimer_Tick(object? sender, EventArgs ea)
     {
         await updateOnline(-1);
     }
