@@ -43,14 +43,14 @@ public static class WpfSingleInstance
                 return false;
             }
 
-            // Auto-reset, so each signal wakes the wait exactly once. A timeout of -1 waits
-            // forever, and the registration repeats for every later signal.
+            // Auto-reset, so each signal wakes the wait exactly once. The wait has no timeout,
+            // and the registration repeats for every later signal.
             activationEvent = new EventWaitHandle(false, EventResetMode.AutoReset, activationName);
             activationRegistration = ThreadPool.RegisterWaitForSingleObject(
                 activationEvent,
                 OnActivationRequested,
                 null,
-                -1,
+                Timeout.Infinite,
                 executeOnlyOnce: false);
             LauncherLog.Info("Single-instance ownership acquired.");
             return true;

@@ -695,7 +695,7 @@ namespace Project_Launcher
                 long downloaded = 0;
                 long totalBytes = 0;
 
-                for (int attempt = 1; attempt <= 5; attempt++)
+                for (int attempt = 1; attempt <= DownloadAttemptLimit; attempt++)
                 {
                     try
                     {
@@ -798,9 +798,9 @@ namespace Project_Launcher
                             }
                         }
                     }
-                    catch (Exception ex) when (IsRetryableDownloadError(ex) && attempt < 5 && !cancellationToken.IsCancellationRequested)
+                    catch (Exception ex) when (IsRetryableDownloadError(ex) && attempt < DownloadAttemptLimit && !cancellationToken.IsCancellationRequested)
                     {
-                        DownloadText = $"Соединение прервано. Повторная попытка {attempt + 1} из {5}...";
+                        DownloadText = $"Соединение прервано. Повторная попытка {attempt + 1} из {DownloadAttemptLimit}...";
                         ConnectionStatusText = "Докачка архива продолжится автоматически.";
                         LogInstall($"Retry full archive. attempt={attempt + 1}; error={ex.Message}");
                         await WaitForNetworkIfNeededAsync(cancellationToken);
@@ -887,7 +887,7 @@ namespace Project_Launcher
                 EnsureEnoughDiskSpace(totalBytesToDownload, "загрузки файлов игры");
                 DownloadText = "Загрузка обновления...";
                 ConnectionStatusText = "Загрузка файлов обновления...";
-                HttpClient client = CreateStreamingHttpClient(Timeout.InfiniteTimeSpan, 4);
+                HttpClient client = CreateStreamingHttpClient(Timeout.InfiniteTimeSpan, GameFileDownloadMaxParallelism);
                 try
                 {
                     // Forces identity encoding so the byte counts match the declared file sizes
@@ -1051,7 +1051,7 @@ namespace Project_Launcher
 
             // The local path is recomputed on every attempt. Each attempt re-reads the .part
             // length so it can resume from what the previous attempt wrote.
-            for (int attempt = 1; attempt <= 5; attempt++)
+            for (int attempt = 1; attempt <= DownloadAttemptLimit; attempt++)
             {
                 string fullPath = GetLocalGameFilePath(remotePath);
                 string tempPath = fullPath + ".part";
@@ -1141,10 +1141,10 @@ namespace Project_Launcher
                         }
                     }
                 }
-                catch (Exception ex) when (IsRetryableDownloadError(ex) && attempt < 5 && !cancellationToken.IsCancellationRequested)
+                catch (Exception ex) when (IsRetryableDownloadError(ex) && attempt < DownloadAttemptLimit && !cancellationToken.IsCancellationRequested)
                 {
                     lastError = ex;
-                    ConnectionStatusText = $"Соединение прервано. Повторная попытка {attempt + 1} из {5}...";
+                    ConnectionStatusText = $"Соединение прервано. Повторная попытка {attempt + 1} из {DownloadAttemptLimit}...";
                     LogInstall($"Retry file {remotePath}. attempt={attempt + 1}; error={ex.Message}");
                     await WaitForNetworkIfNeededAsync(cancellationToken);
                     await Task.Delay(GetDownloadRetryDelay(attempt), cancellationToken);
@@ -1165,8 +1165,8 @@ namespace Project_Launcher
         private static int DetermineDownloadParallelism(int fileCount, int pass)
         {
             if (pass > 1) return 1;
-            if (fileCount >= 200) return 4;
-            if (fileCount >= 40) return 3;
+            if (fileCount >= 200) return GameFileDownloadMaxParallelism;
+            if (fileCount >= 40) return GameFileDownloadParallelism;
             return 2;
         }
 

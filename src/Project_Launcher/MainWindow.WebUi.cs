@@ -1085,8 +1085,8 @@ namespace Project_Launcher {
 
         RootShell.Clip = new RectangleGeometry(
             new Rect(0, 0, RootShell.ActualWidth, RootShell.ActualHeight),
-            8,
-            8);
+            WindowCornerRadius,
+            WindowCornerRadius);
         ApplyNativeRoundedWindowRegion();
     }
     /// <summary>
