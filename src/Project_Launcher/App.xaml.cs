@@ -7,7 +7,8 @@ using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Forms;
-using System.Windows.Resources; using System.Windows.Threading;
+using System.Windows.Resources;
+using System.Windows.Threading;
 using Project_Launcher.Services;
 using Project_Launcher.Utils;
 

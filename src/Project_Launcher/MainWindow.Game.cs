@@ -44,7 +44,7 @@ namespace Project_Launcher
             }
             else
             {
-                restoreWindowBounds = new System.Windows.Rect(Left, Top, Width, Height);
+                restoreWindowBounds = new Rect(Left, Top, Width, Height);
                 hasRestoreWindowBounds = true;
 
                 // The window fills the work area instead of using WindowState.Maximized, which
@@ -66,7 +66,7 @@ namespace Project_Launcher
         /// </summary>
         private void exit_Click(object sender, RoutedEventArgs e)
         {
-            // ЛОГИКА: Если мы обновляемся/качаем, а игра НЕ запущена -> Скрыть окно, но НЕ закрывать
+            // Если мы обновляемся/качаем, а игра НЕ запущена -> Скрыть окно, но НЕ закрывать
             if (IsDownloading && !isGameStarted)
             {
                 App.nIcon.ShowBalloonTip(3000, "Информация", "Установка игры продолжается (окно скрыто)...", System.Windows.Forms.ToolTipIcon.Info);
@@ -108,9 +108,9 @@ namespace Project_Launcher
         }
 
         private void onNavigationClicked(int clickedID)
-    {
-        CurrentPage = clickedID;
-    }
+        {
+            CurrentPage = clickedID;
+        }
 
         /// <summary>
         /// The file-activity flag is set before any check, so it stays set even when the launch
@@ -118,7 +118,7 @@ namespace Project_Launcher
         /// </summary>
         private void LaunchGame()
         {
-            System.Diagnostics.Process gameProcess;
+            Process gameProcess;
             _hasFileActivity = true;
             try
             {
@@ -129,15 +129,15 @@ namespace Project_Launcher
                 }
 
                 string gameExePath = GamePath + @"\Multi Theft Auto.exe";
-                if (!System.IO.File.Exists(gameExePath))
+                if (!File.Exists(gameExePath))
                 {
-                    throw new System.IO.FileNotFoundException("Исполняемый файл игры не найден. Запустите проверку файлов или переустановку игры.", gameExePath);
+                    throw new FileNotFoundException("Исполняемый файл игры не найден. Запустите проверку файлов или переустановку игры.", gameExePath);
                 }
 
-                var startInfo = new System.Diagnostics.ProcessStartInfo
+                var startInfo = new ProcessStartInfo
                 {
                     FileName = gameExePath,
-                    WorkingDirectory = System.IO.Path.GetDirectoryName(gameExePath),
+                    WorkingDirectory = Path.GetDirectoryName(gameExePath),
                     Arguments = $"mtasa://{serversList[serverId].ip}:{serversList[serverId].port}/launcher/LAUNCHER_KEY_PLACEHOLDER",
                     Verb = "runas",
                     UseShellExecute = true
@@ -151,10 +151,10 @@ namespace Project_Launcher
                 // prompt.
                 isGameStarted = true;
 
-                gameProcess = System.Diagnostics.Process.Start(startInfo);
+                gameProcess = Process.Start(startInfo);
                 if (gameProcess == null)
                 {
-                    throw new System.InvalidOperationException("Не удалось создать процесс игры.");
+                    throw new InvalidOperationException("Не удалось создать процесс игры.");
                 }
 
                 gameProcess.EnableRaisingEvents = true;
@@ -184,7 +184,7 @@ namespace Project_Launcher
                 DownloadSize = "";
                 DownloadSpeed = "";
                 ShowWebToast("Ошибка запуска", ex.Message, "error");
-                Project_Launcher.Utils.LauncherLog.Error("Game launch failed.", ex);
+                LauncherLog.Error("Game launch failed.", ex);
             }
         }
 
@@ -207,7 +207,7 @@ namespace Project_Launcher
             DownloadSpeed = "";
             if (exitCode != 0)
             {
-                Project_Launcher.Utils.LauncherLog.Warning($"Game process exited with code {exitCode}.");
+                LauncherLog.Warning($"Game process exited with code {exitCode}.");
             }
 
             // isGameStarted is a plain field, so the page is told about it explicitly.
@@ -631,7 +631,7 @@ namespace Project_Launcher
                 {
                     if (File.Exists(path) && !MoveFileEx(path, null, MOVEFILE_DELAY_UNTIL_REBOOT))
                     {
-                        Project_Launcher.Utils.LauncherLog.Warning($"File could not be deleted: {path}. {deleteError.Message}");
+                        LauncherLog.Warning($"File could not be deleted: {path}. {deleteError.Message}");
                     }
                 }
                 catch
@@ -720,7 +720,7 @@ namespace Project_Launcher
                                 if (response.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable)
                                 {
                                     TryDeleteFile(partPath);
-                                    throw new System.IO.IOException("Сервер отклонил докачку архива.");
+                                    throw new IOException("Сервер отклонил докачку архива.");
                                 }
 
                                 response.EnsureSuccessStatusCode();
@@ -775,7 +775,7 @@ namespace Project_Launcher
                                 // case the ZIP validation below is the only completeness check.
                                 if (totalBytes > 0 && downloaded != totalBytes)
                                 {
-                                    throw new System.IO.IOException("Архив игры загружен не полностью.");
+                                    throw new IOException("Архив игры загружен не полностью.");
                                 }
 
                                 // A corrupt ZIP gets its .part file deleted before rethrowing.
@@ -790,7 +790,7 @@ namespace Project_Launcher
                                     // on the catch stops at attempt 5.
                                     break;
                                 }
-                                catch (System.IO.InvalidDataException)
+                                catch (InvalidDataException)
                                 {
                                     TryDeleteFile(partPath);
                                     throw;
@@ -812,7 +812,7 @@ namespace Project_Launcher
                 // last attempt rethrows.
                 if (!File.Exists(partPath))
                 {
-                    throw new System.IO.IOException("Архив игры не был загружен.");
+                    throw new IOException("Архив игры не был загружен.");
                 }
 
                 // The file is renamed only after validation, so a file named mtax_full_install.zip
@@ -1079,7 +1079,7 @@ namespace Project_Launcher
                             if (response.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable)
                             {
                                 TryDeleteFile(tempPath);
-                                throw new System.IO.IOException("Сервер отклонил докачку файла.");
+                                throw new IOException("Сервер отклонил докачку файла.");
                             }
 
                             response.EnsureSuccessStatusCode();
@@ -1120,7 +1120,7 @@ namespace Project_Launcher
                                     TryDeleteFile(tempPath);
                                 }
 
-                                throw new System.IO.IOException($"Файл {remotePath} загружен не полностью: {attemptBytesDownloaded} из {expectedSize} байт.");
+                                throw new IOException($"Файл {remotePath} загружен не полностью: {attemptBytesDownloaded} из {expectedSize} байт.");
                             }
 
                             // A blank md5 or the value "no" skips the hash check. A mismatch
@@ -1130,7 +1130,7 @@ namespace Project_Launcher
                                 !await FileHashMatchesAsync(tempPath, file.md5, cancellationToken))
                             {
                                 TryDeleteFile(tempPath);
-                                throw new System.IO.InvalidDataException("Контрольная сумма файла " + remotePath + " не совпадает с манифестом.");
+                                throw new InvalidDataException("Контрольная сумма файла " + remotePath + " не совпадает с манифестом.");
                             }
 
                             // The target is replaced only after the size and hash checks pass. An
@@ -1149,13 +1149,9 @@ namespace Project_Launcher
                     await WaitForNetworkIfNeededAsync(cancellationToken);
                     await Task.Delay(GetDownloadRetryDelay(attempt), cancellationToken);
                 }
-                catch
-                {
-                    throw;
-                }
             }
 
-            throw new System.IO.IOException("Не удалось скачать файл " + remotePath + " после нескольких попыток.", lastError);
+            throw new IOException("Не удалось скачать файл " + remotePath + " после нескольких попыток.", lastError);
         }
 
         /// <summary>
@@ -1172,7 +1168,7 @@ namespace Project_Launcher
 
         private async Task WaitForNetworkIfNeededAsync(CancellationToken cancellationToken)
         {
-            if (Project_Launcher.Utils.Utils.CheckNetworkConnection())
+            if (Utils.Utils.CheckNetworkConnection())
             {
                 return;
             }
@@ -1188,7 +1184,7 @@ namespace Project_Launcher
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 await Task.Delay(TimeSpan.FromSeconds(2), cancellationToken);
-                if (Project_Launcher.Utils.Utils.CheckNetworkConnection())
+                if (Utils.Utils.CheckNetworkConnection())
                 {
                     ConnectionStatusText = "Соединение восстановлено. Продолжаем загрузку...";
                     LogInstall("Network restored.");

@@ -513,7 +513,7 @@ namespace Project_Launcher {
                 lastError = exception;
                 InitializationText = "Соединение прервано. Повторная попытка "
                                      + $"{attempt + 1} из {maximumAttempts}...";
-                Utils.LauncherLog.Error(
+                LauncherLog.Error(
                     $"Launcher update download attempt {attempt} failed; retrying.",
                     exception);
                 await Task.Delay(GetDownloadRetryDelay(attempt));
@@ -768,7 +768,7 @@ namespace Project_Launcher {
         LaunchGame();
     }
 
-        private async Task PlayFromUiAsync()
+    private async Task PlayFromUiAsync()
     {
         if (isGameStarted)
         {
@@ -1030,7 +1030,9 @@ namespace Project_Launcher {
         };
 
         LauncherWebView.CoreWebView2.PostWebMessageAsJson(JsonSerializer.Serialize(state));
-    }public void ShowWebToast(string title, string text, string level = "info")
+    }
+
+    public void ShowWebToast(string title, string text, string level = "info")
     {
         if (!Dispatcher.CheckAccess())
         {
@@ -1134,7 +1136,7 @@ namespace Project_Launcher {
         }
     }
 
-    private static System.Collections.Generic.IEnumerable<T> FindVisualChildren<T>(DependencyObject parent)
+    private static IEnumerable<T> FindVisualChildren<T>(DependencyObject parent)
         where T : DependencyObject
     {
         int count = VisualTreeHelper.GetChildrenCount(parent);

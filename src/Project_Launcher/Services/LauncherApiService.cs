@@ -11,12 +11,12 @@ namespace Project_Launcher.Services
    {
       private readonly LauncherApiClient generalClient = new(TimeSpan.FromSeconds(10));
 
-      public Task<Project_Launcher.Utils.Config.API> GetBootstrapConfigAsync(string apiBaseUrl, CancellationToken cancellationToken = default)
+      public Task<Config.API> GetBootstrapConfigAsync(string apiBaseUrl, CancellationToken cancellationToken = default)
       {
          // The trailing slash is normalized so "api.json" is appended to the base path instead of
          // replacing its last segment.
          string bootstrapUrl = new Uri(new Uri(apiBaseUrl.TrimEnd('/') + "/"), "api.json").ToString();
-         return generalClient.GetJsonAsync<Project_Launcher.Utils.Config.API>(bootstrapUrl, cancellationToken);
+         return generalClient.GetJsonAsync<Config.API>(bootstrapUrl, cancellationToken);
       }
 
       public Task<List<Server>> GetServersAsync(string url, CancellationToken cancellationToken = default)

@@ -25,13 +25,13 @@ namespace Project_Launcher.Services
                   AppDomain.CurrentDomain.ProcessExit += (_, _) => server?.Dispose();
                   processExitRegistered = true;
                }
-               Project_Launcher.Utils.LauncherLog.Info("Launcher data IPC initialized.");
+               LauncherLog.Info("Launcher data IPC initialized.");
             }
             catch (Exception exception)
             {
                // A failure here is logged and swallowed so the launcher keeps running without IPC;
                // a later call can try again.
-               Project_Launcher.Utils.LauncherLog.Error("Launcher data IPC could not be initialized.", exception);
+               LauncherLog.Error("Launcher data IPC could not be initialized.", exception);
             }
          }
       }
